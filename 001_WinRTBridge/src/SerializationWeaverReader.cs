@@ -1,0 +1,240 @@
+/*
+ * Implements ISerializedStateReader by mapping each typed read onto native callbacks. Unlike
+ * SerializationReaderAdapter, these reads carry no alignment flag; alignment happens only when
+ * Align is called, and ReadString calls it by itself after its bytes. Engine-owned values such as
+ * GUIStyle, RectOffset, AnimationCurve and Gradient are created here and then filled by the native
+ * side through their m_Ptr.
+ */
+using System.Runtime.InteropServices;
+using System.Text;
+using UnityEngine;
+
+namespace WinRTBridge
+{
+    class SerializationWeaverReader : ISerializedStateReader
+    {
+        /// <summary>
+        /// All seven callbacks come from the constructor and are used without null checks.
+        /// </summary>
+        SerializationWeaverReader_Align _serializationReader_Align;
+        SerializationWeaverReader_Read _serializationReader_Read;
+        SerializationWeaverReader_ReadPPtr _serializationReaderReadPPtr;
+        SerializationWeaverReader_ReadStruct _serializationReaderReadGUIStyle;
+        SerializationWeaverReader_ReadStruct _serializationReaderReadRectOffset;
+        SerializationWeaverReader_ReadStruct _serializationReaderReadAnimationCurve;
+        SerializationWeaverReader_ReadStruct _serializationReaderReadGradient;
+
+        public SerializationWeaverReader(SerializationWeaverReader_Align serializationReader_Align,
+            SerializationWeaverReader_Read serializationReader_Read,
+            SerializationWeaverReader_ReadPPtr serializationReader_ReadPPtr,
+            SerializationWeaverReader_ReadStruct serializationReader_ReadGUIStyle,
+            SerializationWeaverReader_ReadStruct serializationReader_ReadRectOffset,
+            SerializationWeaverReader_ReadStruct serializationReader_ReadAnimationCurve,
+            SerializationWeaverReader_ReadStruct serializationReaderReadGradient)
+        {
+            _serializationReader_Align = serializationReader_Align;
+            _serializationReader_Read = serializationReader_Read;
+            _serializationReaderReadPPtr = serializationReader_ReadPPtr;
+            _serializationReaderReadGUIStyle = serializationReader_ReadGUIStyle;
+            _serializationReaderReadRectOffset = serializationReader_ReadRectOffset;
+            _serializationReaderReadAnimationCurve = serializationReader_ReadAnimationCurve;
+            _serializationReaderReadGradient = serializationReaderReadGradient;
+        }
+
+        /// <summary>
+        /// Passes straight to the native align callback; within this class only ReadString calls
+        /// it.
+        /// </summary>
+        public void Align()
+        {
+            _serializationReader_Align();
+        }
+
+        public unsafe sbyte ReadSByte()
+        {
+            sbyte value;
+            // Each read passes a local's address as a 32-bit int with the exact byte count of the
+            // type, for example 2 for char and 8 for long.
+            _serializationReader_Read((int)&value, 1);
+            return value;
+        }
+
+        public unsafe byte ReadByte()
+        {
+            byte value;
+            _serializationReader_Read((int)&value, 1);
+            return value;
+        }
+
+        public unsafe char ReadChar()
+        {
+            char value;
+            _serializationReader_Read((int)&value, 2);
+            return value;
+        }
+
+        public unsafe short ReadInt16()
+        {
+            short value;
+            _serializationReader_Read((int)&value, 2);
+            return value;
+        }
+
+        public unsafe ushort ReadUInt16()
+        {
+            ushort value;
+            _serializationReader_Read((int)&value, 2);
+            return value;
+        }
+
+        public unsafe int ReadInt32()
+        {
+            int value;
+            _serializationReader_Read((int)&value, 4);
+            return value;
+        }
+
+        public unsafe uint ReadUInt32()
+        {
+            uint value;
+            _serializationReader_Read((int)&value, 4);
+            return value;
+        }
+
+        public unsafe long ReadInt64()
+        {
+            long value;
+            _serializationReader_Read((int)&value, 8);
+            return value;
+        }
+
+        public unsafe ulong ReadUInt64()
+        {
+            ulong value;
+            _serializationReader_Read((int)&value, 8);
+            return value;
+        }
+
+        public unsafe float ReadSingle()
+        {
+            float value;
+            _serializationReader_Read((int)&value, 4);
+            return value;
+        }
+
+        public unsafe double ReadDouble()
+        {
+            double value;
+            _serializationReader_Read((int)&value, 8);
+            return value;
+        }
+
+        public unsafe bool ReadBoolean()
+        {
+            byte num;
+            _serializationReader_Read((int)&num, 1);
+            // Any nonzero byte reads as true.
+            return num > (uint)0;
+        }
+
+        public string ReadString()
+        {
+            // Reads an Int32 byte count, then the UTF-8 bytes into a pinned buffer, then calls
+            // Align; a count of zero still aligns.
+            int length = ReadInt32();
+            byte[] sBytes = new byte[length];
+            GCHandle hand = GCHandle.Alloc(sBytes, GCHandleType.Pinned);
+            _serializationReader_Read((int)hand.AddrOfPinnedObject(), length);
+            hand.Free();
+
+            _serializationReader_Align();
+
+            string res = Encoding.UTF8.GetString(sBytes, 0, length);
+            return res;
+        }
+
+        public object ReadUnityEngineObject()
+        {
+            // The native side returns a handle index, which GCHandledObjects resolves to the
+            // managed object.
+            int newIndex = _serializationReaderReadPPtr();
+            return GCHandledObjects.GCHandleToObject(newIndex);
+        }
+
+        public object ReadGUIStyle()
+        {
+            GUIStyle s = new GUIStyle();
+            _serializationReaderReadGUIStyle(s.m_Ptr.ToInt32());
+            return s;
+        }
+
+        public object ReadRectOffset()
+        {
+            RectOffset s = new RectOffset();
+            _serializationReaderReadRectOffset(s.m_Ptr.ToInt32());
+            return s;
+        }
+
+        /// <summary>
+        /// Unlike SerializationReaderAdapter, the curve is created here and the native side fills
+        /// it.
+        /// </summary>
+        public object ReadAnimationCurve()
+        {
+            AnimationCurve s = new AnimationCurve();
+            _serializationReaderReadAnimationCurve(s.m_Ptr.ToInt32());
+            return s;
+        }
+
+        public object ReadGradient()
+        {
+            var s = new Gradient();
+            _serializationReaderReadGradient(s.m_Ptr.ToInt32());
+            return s;
+        }
+
+        public unsafe Matrix4x4 ReadMatrix4x4()
+        {
+            var m = Matrix4x4.zero;
+            // Reads the raw matrix bytes and returns their transpose, so the saved element order
+            // is the transpose of Matrix4x4's in-memory layout.
+            _serializationReader_Read((int)&m, sizeof(Matrix4x4));
+            return m.transpose;
+        }
+
+
+        public unsafe Color32 ReadColor32()
+        {
+            Color32 c;
+            _serializationReader_Read((int)&c, sizeof(Color32));
+            return c;
+        }
+
+        #region faster_object_serialization
+
+        /// <summary>
+        /// Reads an Int32 count, then the bytes in one native read into a pinned array; unlike
+        /// ReadString, no Align follows.
+        /// </summary>
+        public byte[] ReadArrayOfByte()
+        {
+            var length = ReadInt32();
+            var bytesArray = new byte[length];
+            GCHandle h = GCHandle.Alloc(bytesArray, GCHandleType.Pinned);
+            {
+                _serializationReader_Read(h.AddrOfPinnedObject().ToInt32(), (int)length);
+            }
+            h.Free();
+            return bytesArray;
+        }
+
+        public System.Collections.Generic.List<byte> ReadListOfByte()
+        {
+            // Copies the array from ReadArrayOfByte into a new list, so the data layout is the
+            // same as for an array.
+            return new System.Collections.Generic.List<byte>(ReadArrayOfByte());
+        }
+
+        #endregion
+    }
+}
