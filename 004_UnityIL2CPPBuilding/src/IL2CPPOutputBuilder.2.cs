@@ -14,5 +14,6 @@ namespace Unity.IL2CPP.Building
     public interface IArchitecture
     {
         int Bits { get; }
+        string MachineFlag { get; }
     }
 }

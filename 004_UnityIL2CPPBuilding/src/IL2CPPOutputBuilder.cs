@@ -48,6 +48,16 @@ namespace Unity.IL2CPP.Building
         protected NiceIO.NPath _generatedSourcesDir;
         protected NiceIO.NPath[] _sourceFiles;
 
+        /// <summary>
+        /// Set by Build: the include paths of all source roots, and those together with the
+        /// subclass's system include paths.
+        /// </summary>
+        protected NiceIO.NPath[] _includeDirs;
+        protected NiceIO.NPath[] _includePaths;
+
+        protected bool _debugMode;
+        protected static readonly string[] _defaultLibsWin = { "kernel32.lib", "user32.lib", "advapi32.lib", "ole32.lib", "oleaut32.lib", "shell32.lib", "ws2_32.lib" };
+
         protected abstract NiceIO.NPath CompilerExecutableFor(NiceIO.NPath sourceFile);
 
         protected abstract string ObjectExtension();
@@ -130,6 +140,8 @@ namespace Unity.IL2CPP.Building
                 // BaseDirOf maps each source file to one of these three roots, which then decides
                 // its include paths and header hash.
                 _sourceDirs = new[] { generatedSourcesDir, BoehmDir, LibIL2CPPDir };
+                _includeDirs = _sourceDirs.SelectMany(IncludePathsForBaseDir).Distinct().ToArray();
+                _includePaths = _includeDirs.Concat(IncludesForIL2CppOutputProject()).ToArray();
 
                 using (TinyProfiler.Section("InitializeBuilder"))
                 {
@@ -453,6 +465,11 @@ namespace Unity.IL2CPP.Building
             var baseDirOf = BaseDirOf(sourceFile);
 
             return IncludePathsForBaseDir(baseDirOf).Concat(SystemIncludePathsForBaseDir(baseDirOf));
+        }
+
+        protected IEnumerable<NiceIO.NPath> IncludesForIL2CppOutputProject()
+        {
+            return _sourceDirs.SelectMany(SystemIncludePathsForBaseDir).Distinct();
         }
 
         /// <summary>

@@ -7,6 +7,7 @@
  */
 using System.Collections.Generic;
 using NiceIO;
+using Unity.IL2CPP.Building.Architectures;
 using Unity.IL2CPP.Common;
 
 namespace Unity.IL2CPP.Building.ToolChains
