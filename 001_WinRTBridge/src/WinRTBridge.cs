@@ -67,7 +67,7 @@ namespace WinRTBridge
                 if (global::System.String.Compare(name, "Assembly-Boo.dll", global::System.StringComparison.OrdinalIgnoreCase) == 0) return 497;
                 if (global::System.String.Compare(name, "Assembly-CSharp-firstpass.dll", global::System.StringComparison.OrdinalIgnoreCase) == 0) return 399;
                 if (global::System.String.Compare(name, "Assembly-UnityScript-firstpass.dll", global::System.StringComparison.OrdinalIgnoreCase) == 0) return 398;
-                if (global::System.String.Compare(name, "Assembly-Boo.dll-firstpass", global::System.StringComparison.OrdinalIgnoreCase) == 0) return 397;
+                if (global::System.String.Compare(name, "Assembly-Boo-firstpass.dll", global::System.StringComparison.OrdinalIgnoreCase) == 0) return 397;
                 return 0; // Unknown ones last
             }
 
@@ -102,7 +102,7 @@ namespace WinRTBridge
                 // Both registrations sit inside the try, so a failure in either is reported like a
                 // failed engine load, ends loading with IntPtr.Zero and keeps the engine assembly
                 // out of the list.
-                global::UnityEngineInternal.ScriptingUtils.SetupGCHandleToObjectCallback(z.GetGCHandles().GetObject);
+                global::UnityEngineInternal.ScriptingUtils.SetupGCHandleToObjectCallback(WinRTBridge.GetGCHandles().GetObject);
 
                 // Setup connection for getting methods for internal calls
                 global::UnityEngineInternal.ScriptingUtils._getMethodDelegate = InternalUtils.GetMethod;

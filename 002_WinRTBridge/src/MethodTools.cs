@@ -231,13 +231,13 @@ namespace WinRTBridge
             setFieldInt64Delegate = (SetFieldInt64Delegate)setFieldInt64.CreateDelegate (typeof (SetFieldInt64Delegate));
             // These seven delegates wrap this project's own static methods rather than
             // $MethodUtility members, so they need no reflection lookup.
-            getSystemTypeHandleDelegate = new GetSystemTypeHandleDelegate(TypeInformation.GetTypeObjectHandleFromTypeId);
-            getObjectTypeIdDelegate = new GetTypeIdFromObjectDelegate(TypeInformation.GetObjectTypeIdFromObjectHandle);
-            getTypeIdFromSystemTypeDelegate = new GetTypeIdFromObjectDelegate(TypeInformation.GetTypeIdFromSystemTypeObjectHandle);
+            getSystemTypeHandleDelegate = new GetSystemTypeHandleDelegate(BridgeTypeInformation.GetTypeObjectHandleFromTypeId);
+            getObjectTypeIdDelegate = new GetTypeIdFromObjectDelegate(BridgeTypeInformation.GetObjectTypeIdFromObjectHandle);
+            getTypeIdFromSystemTypeDelegate = new GetTypeIdFromObjectDelegate(BridgeTypeInformation.GetTypeIdFromSystemTypeObjectHandle);
             gatherTypeInformationDelegate = new GatherTypeInformationDelegate(TypeInformationGatherer.GatherTypeInfo);
-            createObjectFromTypeIdDelegate = new CreateObjectFromTypeIdDelegate (ObjectInstantiation.CreateObjectFromTypeId);
+            createObjectFromTypeIdDelegate = new CreateObjectFromTypeIdDelegate (ObjectInstantiator.CreateObjectFromTypeId);
             fillIListWithObjectsDelegate = new FillIListWithObjectsDelegate(ArrayTools.FillIListWithObjects);
-            isDebuggerAttachedDelegate = new IsDebuggerAttachedDelegate (Utils.IsDebuggerAttached);
+            isDebuggerAttachedDelegate = new IsDebuggerAttachedDelegate (UtilsBridge.IsDebuggerAttached);
 
             // Whatever reads the table depends on this fixed order. With 4-byte pointers, slot 0
             // at offset 0 is getUnityTypeDelegate, slot 3 at offset 12 is invokeMethodDelegate,

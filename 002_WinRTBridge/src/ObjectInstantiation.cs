@@ -17,14 +17,14 @@ namespace WinRTBridge
         /// </summary>
         public Int64 CreateArray (Int32 typeId, Int32 size)
 		{
-            Type type = TypeInformation.GetTypeFromTypeId(typeId);
+            Type type = BridgeTypeInformation.GetTypeFromTypeId(typeId);
             ScriptingPinnedArray pinnedArray = new ScriptingPinnedArray(Array.CreateInstance(type, size));
 			return GCHandledObjects.ObjectToGCHandle(pinnedArray);
 		}
 
         public Int64 CreateArray2D (Int32 typeId, Int32 size1, Int32 size2)
 		{
-            Type type = TypeInformation.GetTypeFromTypeId(typeId);
+            Type type = BridgeTypeInformation.GetTypeFromTypeId(typeId);
             // Creates a rectangular array, for example 2 by 3 holding six elements, not an array
             // of arrays.
             ScriptingPinnedArray pinnedArray = new ScriptingPinnedArray(Array.CreateInstance(type, new int[] { size1, size2 }));
@@ -33,14 +33,14 @@ namespace WinRTBridge
 
         public Int64 CreateArray3D (Int32 typeId, Int32 size1, Int32 size2, Int32 size3)
 		{
-            Type type = TypeInformation.GetTypeFromTypeId(typeId);
+            Type type = BridgeTypeInformation.GetTypeFromTypeId(typeId);
             ScriptingPinnedArray pinnedArray = new ScriptingPinnedArray(Array.CreateInstance(type, new int[] { size1, size2, size3 }));
             return GCHandledObjects.ObjectToGCHandle(pinnedArray);
 		}
 
 		public static Int64 CreateObjectFromTypeId (Int32 typeId)
 		{
-            var type = TypeInformation.GetTypeFromTypeId(typeId);
+            var type = BridgeTypeInformation.GetTypeFromTypeId(typeId);
 			// Activator.CreateInstance needs a parameterless constructor and throws if the type
 			// has none.
 			var document = Activator.CreateInstance (type);

@@ -31,15 +31,15 @@ using System.Windows.Threading;
         /// every caller of the bridge. For example, GetGCHandles and the GCHandles property return
         /// the same object.
         /// </summary>
-        private static ExceptionHandling _exceptionHandling = new ExceptionHandling();
+        private static ExceptionBridge _exceptionHandling = new ExceptionBridge();
         private static GCHandles _gcHandles = new GCHandles();
-        private static Marshalling _marshalling = new Marshalling();
+        private static NativeMarshaller _marshalling = new NativeMarshaller();
         private static MethodTools _methodTools = new MethodTools();
-        private static MonoBehaviourSerialization _monoBehaviourSerialization = new MonoBehaviourSerialization();
-        private static ObjectInstantiation _objectInstantiation = new ObjectInstantiation();
-        private static TypeInformation _typeInformation = new TypeInformation();
-        private static UnityEngineObjectTools _unityEngineObjectTools = new UnityEngineObjectTools();
-        private static Utils _utils = new Utils();
+        private static SerializationBridge _monoBehaviourSerialization = new SerializationBridge();
+        private static ObjectInstantiator _objectInstantiation = new ObjectInstantiator();
+        private static BridgeTypeInformation _typeInformation = new BridgeTypeInformation();
+        private static UnityObjectTools _unityEngineObjectTools = new UnityObjectTools();
+        private static UtilsBridge _utils = new UtilsBridge();
         private static WP8Utility _wp8Utility = new WP8Utility();
         private static IDebugOutput _debugOutput = new DebugOutput();
         private static GCHandledObjects _GCHandledObjects = new GCHandledObjects();
@@ -120,7 +120,7 @@ using System.Windows.Threading;
         /// </summary>
         public ISerializationReader CreateSerializationReader(SerializationReader_Read serializationReader_Read, SerializationReader_ReadPPtr serializationReader_ReadPPtr, SerializationReader_ReadStruct serializationReader_ReadGUIStyle, SerializationReader_ReadStruct serializationReader_ReadRectOffset, SerializationReader_ReadAnimationCurve serializationReader_ReadAnimationCurve)
         {
-            return new SerializationReader(serializationReader_Read, serializationReader_ReadPPtr, serializationReader_ReadGUIStyle, serializationReader_ReadRectOffset, serializationReader_ReadAnimationCurve);
+            return new SerializationReaderAdapter(serializationReader_Read, serializationReader_ReadPPtr, serializationReader_ReadGUIStyle, serializationReader_ReadRectOffset, serializationReader_ReadAnimationCurve);
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ using System.Windows.Threading;
         /// </summary>
         public ISerializationWriter CreateSerializationWriter(SerializationWriter_Write serializationWriter_Write, SerializationWriter_WritePPtr serializationWriter_WritePPtr, SerializationWriter_WriteStruct serializationWriter_WriteGUIStyle, SerializationWriter_WriteStruct serializationWriter_WriteRectOffset, SerializationWriter_WriteAnimationCurve serializationWriter_WriteAnimationCurve)
         {
-            return new SerializationWriter(serializationWriter_Write, serializationWriter_WritePPtr, serializationWriter_WriteGUIStyle, serializationWriter_WriteRectOffset, serializationWriter_WriteAnimationCurve);
+            return new BridgeSerializationWriter(serializationWriter_Write, serializationWriter_WritePPtr, serializationWriter_WriteGUIStyle, serializationWriter_WriteRectOffset, serializationWriter_WriteAnimationCurve);
         }
 
         /// <summary>
