@@ -173,6 +173,13 @@ namespace WinRTBridge
 
         internal void WriteAnimationCurve(AnimationCurve value) { _serializationWriter_WriteAnimationCurve(value.m_Ptr.ToInt32()); }
 
+        internal void WriteStruct(Type type, object value)
+        {
+            var handle = GCHandle.Alloc(value, GCHandleType.Pinned);
+            _serializationWriter_Write((int)handle.AddrOfPinnedObject(), Marshal.SizeOf(type), Serialization.ShouldAlign(type));
+            handle.Free();
+        }
+
         /// <summary>
         /// The order of the checks decides the path. A short or long value reaches the final
         /// exception, because only byte, Int32, Single, Double, String and Boolean have their own

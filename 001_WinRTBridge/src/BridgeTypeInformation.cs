@@ -128,6 +128,20 @@ namespace WinRTBridge
     class TypeInformationGatherer
     {
         /// <summary>
+        /// Fills the native record at typeInformation, two pointer-sized slots, with the type's
+        /// name as GetTypeName builds it and its namespace, each as a new UTF-16 string that the
+        /// native side owns from then on.
+        /// </summary>
+        internal unsafe static void GatherTypeInfo(int typeId, IntPtr typeInformation)
+        {
+            var type = BridgeTypeInformation.GetTypeFromTypeId(typeId);
+            var slots = (void**)typeInformation;
+
+            StorePtr(slots, (void*)Marshal.StringToHGlobalUni(GetTypeName(type)));
+            StorePtr(slots + 1, (void*)Marshal.StringToHGlobalUni(type.Namespace));
+        }
+
+        /// <summary>
         /// Builds names such as Outer+Inner for nested types and
         /// Dictionary`2[System.String,System.Int32] for constructed generics, qualifying each type
         /// argument with its namespace but leaving the outermost type unqualified.

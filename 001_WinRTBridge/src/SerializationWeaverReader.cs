@@ -53,86 +53,86 @@ namespace WinRTBridge
         public unsafe sbyte ReadSByte()
         {
             sbyte value;
-            // Each read passes a local's address as a 32-bit int with the exact byte count of the
+            // Each read passes a local's address as a 64-bit long with the exact byte count of the
             // type, for example 2 for char and 8 for long.
-            _serializationReader_Read((int)&value, 1);
+            _serializationReader_Read((long)&value, 1);
             return value;
         }
 
         public unsafe byte ReadByte()
         {
             byte value;
-            _serializationReader_Read((int)&value, 1);
+            _serializationReader_Read((long)&value, 1);
             return value;
         }
 
         public unsafe char ReadChar()
         {
             char value;
-            _serializationReader_Read((int)&value, 2);
+            _serializationReader_Read((long)&value, 2);
             return value;
         }
 
         public unsafe short ReadInt16()
         {
             short value;
-            _serializationReader_Read((int)&value, 2);
+            _serializationReader_Read((long)&value, 2);
             return value;
         }
 
         public unsafe ushort ReadUInt16()
         {
             ushort value;
-            _serializationReader_Read((int)&value, 2);
+            _serializationReader_Read((long)&value, 2);
             return value;
         }
 
         public unsafe int ReadInt32()
         {
             int value;
-            _serializationReader_Read((int)&value, 4);
+            _serializationReader_Read((long)&value, 4);
             return value;
         }
 
         public unsafe uint ReadUInt32()
         {
             uint value;
-            _serializationReader_Read((int)&value, 4);
+            _serializationReader_Read((long)&value, 4);
             return value;
         }
 
         public unsafe long ReadInt64()
         {
             long value;
-            _serializationReader_Read((int)&value, 8);
+            _serializationReader_Read((long)&value, 8);
             return value;
         }
 
         public unsafe ulong ReadUInt64()
         {
             ulong value;
-            _serializationReader_Read((int)&value, 8);
+            _serializationReader_Read((long)&value, 8);
             return value;
         }
 
         public unsafe float ReadSingle()
         {
             float value;
-            _serializationReader_Read((int)&value, 4);
+            _serializationReader_Read((long)&value, 4);
             return value;
         }
 
         public unsafe double ReadDouble()
         {
             double value;
-            _serializationReader_Read((int)&value, 8);
+            _serializationReader_Read((long)&value, 8);
             return value;
         }
 
         public unsafe bool ReadBoolean()
         {
             byte num;
-            _serializationReader_Read((int)&num, 1);
+            _serializationReader_Read((long)&num, 1);
             // Any nonzero byte reads as true.
             return num > (uint)0;
         }
@@ -144,7 +144,7 @@ namespace WinRTBridge
             int length = ReadInt32();
             byte[] sBytes = new byte[length];
             GCHandle hand = GCHandle.Alloc(sBytes, GCHandleType.Pinned);
-            _serializationReader_Read((int)hand.AddrOfPinnedObject(), length);
+            _serializationReader_Read((long)hand.AddrOfPinnedObject(), length);
             hand.Free();
 
             _serializationReader_Align();
@@ -157,21 +157,21 @@ namespace WinRTBridge
         {
             // The native side returns a handle index, which GCHandledObjects resolves to the
             // managed object.
-            int newIndex = _serializationReaderReadPPtr();
+            long newIndex = _serializationReaderReadPPtr();
             return GCHandledObjects.GCHandleToObject(newIndex);
         }
 
         public object ReadGUIStyle()
         {
             GUIStyle s = new GUIStyle();
-            _serializationReaderReadGUIStyle(s.m_Ptr.ToInt32());
+            _serializationReaderReadGUIStyle(s.m_Ptr.ToInt64());
             return s;
         }
 
         public object ReadRectOffset()
         {
             RectOffset s = new RectOffset();
-            _serializationReaderReadRectOffset(s.m_Ptr.ToInt32());
+            _serializationReaderReadRectOffset(s.m_Ptr.ToInt64());
             return s;
         }
 
@@ -182,14 +182,14 @@ namespace WinRTBridge
         public object ReadAnimationCurve()
         {
             AnimationCurve s = new AnimationCurve();
-            _serializationReaderReadAnimationCurve(s.m_Ptr.ToInt32());
+            _serializationReaderReadAnimationCurve(s.m_Ptr.ToInt64());
             return s;
         }
 
         public object ReadGradient()
         {
             var s = new Gradient();
-            _serializationReaderReadGradient(s.m_Ptr.ToInt32());
+            _serializationReaderReadGradient(s.m_Ptr.ToInt64());
             return s;
         }
 
@@ -198,7 +198,7 @@ namespace WinRTBridge
             var m = Matrix4x4.zero;
             // Reads the raw matrix bytes and returns their transpose, so the saved element order
             // is the transpose of Matrix4x4's in-memory layout.
-            _serializationReader_Read((int)&m, sizeof(Matrix4x4));
+            _serializationReader_Read((long)&m, sizeof(Matrix4x4));
             return m.transpose;
         }
 
@@ -206,7 +206,7 @@ namespace WinRTBridge
         public unsafe Color32 ReadColor32()
         {
             Color32 c;
-            _serializationReader_Read((int)&c, sizeof(Color32));
+            _serializationReader_Read((long)&c, sizeof(Color32));
             return c;
         }
 
@@ -222,7 +222,7 @@ namespace WinRTBridge
             var bytesArray = new byte[length];
             GCHandle h = GCHandle.Alloc(bytesArray, GCHandleType.Pinned);
             {
-                _serializationReader_Read(h.AddrOfPinnedObject().ToInt32(), (int)length);
+                _serializationReader_Read(h.AddrOfPinnedObject().ToInt64(), (int)length);
             }
             h.Free();
             return bytesArray;

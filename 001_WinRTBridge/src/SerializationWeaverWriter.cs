@@ -23,7 +23,7 @@ namespace WinRTBridge
         private SerializationWeaverWriter_WritePPtr _serializationWriter_WritePPtr;
         /// <summary>
         /// The four struct callbacks share one delegate type, and each receives a managed wrapper's
-        /// native pointer as a 32-bit int rather than the wrapper's field data.
+        /// native pointer as a 64-bit long rather than the wrapper's field data.
         /// </summary>
         private SerializationWeaverWriter_WriteStruct _serializationWriter_WriteGUIStyle;
         private SerializationWeaverWriter_WriteStruct _serializationWriter_WriteRectOffset;
@@ -56,66 +56,66 @@ namespace WinRTBridge
         {
             // The address points at this method's copy of the parameter on the stack and is valid
             // only until the call returns, so the callback has to copy the bytes before it
-            // returns; the address is narrowed to a 32-bit int.
-            _serializationWriter_Write((int)&value, sizeof(sbyte));
+            // returns; the address is passed as a 64-bit long.
+            _serializationWriter_Write((long)&value, sizeof(sbyte));
         }
 
         public unsafe void WriteByte(byte value)
         {
-            _serializationWriter_Write((int)&value, sizeof(byte));
+            _serializationWriter_Write((long)&value, sizeof(byte));
         }
 
         public unsafe void WriteChar(char value)
         {
             // sizeof(char) is 2, so a char goes out as one UTF-16 code unit, not as UTF-8.
-            _serializationWriter_Write((int)&value, sizeof(char));
+            _serializationWriter_Write((long)&value, sizeof(char));
         }
 
         public unsafe void WriteInt16(Int16 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Int16));
+            _serializationWriter_Write((long)&value, sizeof(Int16));
         }
 
         public unsafe void WriteUInt16(UInt16 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(UInt16));
+            _serializationWriter_Write((long)&value, sizeof(UInt16));
         }
 
         public unsafe void WriteInt32(Int32 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Int32));
+            _serializationWriter_Write((long)&value, sizeof(Int32));
         }
 
         public unsafe void WriteUInt32(UInt32 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(UInt32));
+            _serializationWriter_Write((long)&value, sizeof(UInt32));
         }
 
         public unsafe void WriteInt64(Int64 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Int64));
+            _serializationWriter_Write((long)&value, sizeof(Int64));
         }
 
         public unsafe void WriteUInt64(UInt64 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(UInt64));
+            _serializationWriter_Write((long)&value, sizeof(UInt64));
         }
 
         public unsafe void WriteSingle(Single value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Single));
+            _serializationWriter_Write((long)&value, sizeof(Single));
         }
 
         public unsafe void WriteDouble(Double value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Double));
+            _serializationWriter_Write((long)&value, sizeof(Double));
         }
 
         public unsafe void WriteBoolean(Boolean value)
         {
             // The bool is normalised to a single byte holding exactly 1 or 0 before it is written.
             byte boolean = (value ? (byte) 1 : (byte) 0);
-            _serializationWriter_Write((int)&boolean, sizeof(byte));
+            _serializationWriter_Write((long)&boolean, sizeof(byte));
         }
 
         public void WriteString(string value)
@@ -138,7 +138,7 @@ namespace WinRTBridge
                 // callback reads from its address, and the handle is released straight after the
                 // call.
                 var handle = GCHandle.Alloc(cstr, GCHandleType.Pinned);
-                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt32(), cstr.Length);
+                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt64(), cstr.Length);
                 handle.Free();
 
                 _serializationWriter_Align();
@@ -153,9 +153,9 @@ namespace WinRTBridge
         /// </summary>
         public void WriteUnityEngineObject(object value) { _serializationWriter_WritePPtr(value != null ? ((Object)value).m_InstanceID : 0); }
 
-        public void WriteGUIStyle(object value) { _serializationWriter_WriteGUIStyle(((GUIStyle)value).m_Ptr.ToInt32()); }
+        public void WriteGUIStyle(object value) { _serializationWriter_WriteGUIStyle(((GUIStyle)value).m_Ptr.ToInt64()); }
 
-        public void WriteRectOffset(object value) { _serializationWriter_WriteRectOffset(((RectOffset)value).m_Ptr.ToInt32()); }
+        public void WriteRectOffset(object value) { _serializationWriter_WriteRectOffset(((RectOffset)value).m_Ptr.ToInt64()); }
 
         public void WriteAnimationCurve(object value)
         {
@@ -164,22 +164,22 @@ namespace WinRTBridge
             if (value == null)
                 value = new AnimationCurve();
 
-            _serializationWriter_WriteAnimationCurve(((AnimationCurve)value).m_Ptr.ToInt32());
+            _serializationWriter_WriteAnimationCurve(((AnimationCurve)value).m_Ptr.ToInt64());
         }
 
-        public void WriteGradient(object value) { _serializationWriter_WriteGradient(((Gradient)value).m_Ptr.ToInt32()); }
+        public void WriteGradient(object value) { _serializationWriter_WriteGradient(((Gradient)value).m_Ptr.ToInt64()); }
 
         public unsafe void WriteMatrix4x4(ref Matrix4x4 value)
         {
             // The transpose property returns a copy, so the caller's matrix is left unchanged, and
             // the callback receives the 64 bytes of the transposed matrix.
             var m = value.transpose;
-            _serializationWriter_Write((int)&m, sizeof(Matrix4x4));
+            _serializationWriter_Write((long)&m, sizeof(Matrix4x4));
         }
 
         public unsafe void WriteColor32(Color32 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Color32));
+            _serializationWriter_Write((long)&value, sizeof(Color32));
         }
 
         public unsafe void WriteArrayOfByte(byte[] value)
@@ -199,7 +199,7 @@ namespace WinRTBridge
                 // makes a call with a null address and length 0.
                 fixed (byte* v = value)
                 {
-                    _serializationWriter_Write((int)v, value.Length);
+                    _serializationWriter_Write((long)v, value.Length);
                 }
             }
         }

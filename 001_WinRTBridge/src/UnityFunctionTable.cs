@@ -15,7 +15,7 @@ using System.Reflection;
 
 namespace WinRTBridge
 {
-	sealed internal class UnityFunctionTable : BridgeInterface.IMethodTools
+	sealed internal class UnityFunctionTable
 	{
 		/// <summary>
 		/// Each field keeps one delegate reachable for as long as this instance lives; dropping any

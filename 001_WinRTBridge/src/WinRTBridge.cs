@@ -938,21 +938,21 @@ namespace WinRTBridge
         /// <summary>
         /// A normal handle keeps the object alive until Release is called with the same value.
         /// </summary>
-        public int Create(object objWrapper)
+        public long Create(object objWrapper)
         {
             var gcHandle = global::System.Runtime.InteropServices.GCHandle.Alloc(objWrapper);
-            return global::System.Runtime.InteropServices.GCHandle.ToIntPtr(gcHandle).ToInt32();
+            return global::System.Runtime.InteropServices.GCHandle.ToIntPtr(gcHandle).ToInt64();
         }
         /// <summary>
         /// A weak handle does not keep the object alive; once the object has been collected,
         /// GetObject returns null for it.
         /// </summary>
-        public int CreateWeak(object objWrapper)
+        public long CreateWeak(object objWrapper)
         {
             var gcHandle = global::System.Runtime.InteropServices.GCHandle.Alloc(objWrapper, global::System.Runtime.InteropServices.GCHandleType.Weak);
-            return global::System.Runtime.InteropServices.GCHandle.ToIntPtr(gcHandle).ToInt32();
+            return global::System.Runtime.InteropServices.GCHandle.ToIntPtr(gcHandle).ToInt64();
         }
-        public void Release(int handle)
+        public void Release(long handle)
         {
             if (handle == 0)
                 return;
@@ -962,7 +962,7 @@ namespace WinRTBridge
             var gcHandle = global::System.Runtime.InteropServices.GCHandle.FromIntPtr(new global::System.IntPtr(handle));
             gcHandle.Free();
         }
-        public object GetObject(int handle)
+        public object GetObject(long handle)
         {
             if (handle == 0)
                 return null;
@@ -971,11 +971,11 @@ namespace WinRTBridge
             return gcHandle.Target;
         }
 
-        public int CreateGC(long objWrapper)
+        public long CreateGC(long objWrapper)
         {
             return Create(global::WinRTBridge.GCHandledObjects.GCHandleToObject(objWrapper));
         }
-        public int CreateWeakGC(long objWrapper)
+        public long CreateWeakGC(long objWrapper)
         {
             return CreateWeak(global::WinRTBridge.GCHandledObjects.GCHandleToObject(objWrapper));
         }
@@ -983,7 +983,7 @@ namespace WinRTBridge
         /// Each call takes a new, unretained slot in GCHandledObjects, so the sweep releases the
         /// returned handle once its count has stayed at one for two passes.
         /// </summary>
-        public long GetObjectGC(int handle)
+        public long GetObjectGC(long handle)
         {
             return global::WinRTBridge.GCHandledObjects.ObjectToGCHandle(GetObject(handle));
         }

@@ -13,8 +13,8 @@ namespace WinRTBridge
 {
     public sealed class MonoBehaviourSerialization : IMonoBehaviourSerialization
     {
-        SerializationReader _reader;
-        SerializationWriter _writer;
+        SerializationReaderAdapter _reader;
+        BridgeSerializationWriter _writer;
         SerializationRemapper_GetScriptingWrapper _remapper;
         /// <summary>
         /// Non-null only while an operation runs, or after one has thrown, because the reset that
@@ -24,14 +24,14 @@ namespace WinRTBridge
 
         public void SetNativeReader(ISerializationReader reader)
         {
-            // The as cast stores null when the reader is not a SerializationReader, so the
+            // The as cast stores null when the reader is not a SerializationReaderAdapter, so the
             // concrete type must be supplied before Deserialize is called.
-            _reader = reader as SerializationReader;
+            _reader = reader as SerializationReaderAdapter;
         }
         
         public void SetNativeWriter(ISerializationWriter writer)
         {
-            _writer = writer as SerializationWriter;
+            _writer = writer as BridgeSerializationWriter;
         }
 
         public void SetNativeRemapper(SerializationRemapper_GetScriptingWrapper remapper)

@@ -177,21 +177,21 @@ using System.Windows.Threading;
 
     /// <summary>
     /// SuppressUnmanagedCodeSecurity skips the runtime's security stack walk on each call into
-    /// native code through these delegates. The int parameters carry native addresses as 32-bit
+    /// native code through these delegates. The long ptr parameters carry native addresses as 64-bit
     /// values. Each signature must match the native function whose address is passed to the Setup
     /// methods.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
     internal delegate void SerializationWeaverReader_Align();
     [SuppressUnmanagedCodeSecurity]
-    internal delegate void SerializationWeaverReader_Read(int ptr, int size);
+    internal delegate void SerializationWeaverReader_Read(long ptr, int size);
     [SuppressUnmanagedCodeSecurity]
     internal delegate long SerializationWeaverReader_ReadPPtr();
     /// <summary>
-    /// Shared by all four struct readers; the single int carries the struct's address.
+    /// Shared by all four struct readers; the single long carries the struct's address.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    internal delegate void SerializationWeaverReader_ReadStruct(int ptr);
+    internal delegate void SerializationWeaverReader_ReadStruct(long ptr);
     /// <summary>
     /// Takes an old instance ID and returns a long from native code; SerializationWeaverRemapper is
     /// built around it.
@@ -201,9 +201,9 @@ using System.Windows.Threading;
     [SuppressUnmanagedCodeSecurity]
     internal delegate void SerializationWeaverWriter_Align();
     [SuppressUnmanagedCodeSecurity]
-    internal delegate void SerializationWeaverWriter_Write(int ptr, int size);
+    internal delegate void SerializationWeaverWriter_Write(long ptr, int size);
     [SuppressUnmanagedCodeSecurity]
     internal delegate void SerializationWeaverWriter_WritePPtr(int instanceID);
     [SuppressUnmanagedCodeSecurity]
-    internal delegate void SerializationWeaverWriter_WriteStruct(int ptr);
+    internal delegate void SerializationWeaverWriter_WriteStruct(long ptr);
 }
