@@ -24,7 +24,7 @@ namespace ExampleHost
         static readonly Dictionary<int, object> objectsById = new Dictionary<int, object>();
         static int readPosition, readInstance;
         static Player replacement;
-        static readonly long Struct = (long)(delegate* unmanaged<long, void>)&IgnoreStruct;
+        static readonly long ignoredStruct = (long)(delegate* unmanaged<long, void>)&IgnoreStruct;
 
         // The bridge was written for a 32-bit player and takes some native addresses as int, so
         // the native tables it fills are placed below 2 GB.
@@ -143,9 +143,9 @@ namespace ExampleHost
             // Serialization through native function pointers.
             objectsById[player.m_InstanceID] = player;
             bridge.SetupSerializationWriter((long)(delegate* unmanaged<void>)&Align, (long)(delegate* unmanaged<long, int, void>)&Write,
-                (long)(delegate* unmanaged<int, void>)&WritePPtr, Struct, Struct, Struct, Struct);
+                (long)(delegate* unmanaged<int, void>)&WritePPtr, ignoredStruct, ignoredStruct, ignoredStruct, ignoredStruct);
             bridge.SetupSerializationReader((long)(delegate* unmanaged<void>)&Align, (long)(delegate* unmanaged<long, int, void>)&Read,
-                (long)(delegate* unmanaged<long>)&ReadPPtr, Struct, Struct, Struct, Struct);
+                (long)(delegate* unmanaged<long>)&ReadPPtr, ignoredStruct, ignoredStruct, ignoredStruct, ignoredStruct);
             replacement = new Player { m_InstanceID = 8 };
             bridge.SetupSerializationRemapper((long)(delegate* unmanaged<int, long>)&Remap);
 
