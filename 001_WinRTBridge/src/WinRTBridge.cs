@@ -925,7 +925,7 @@ namespace WinRTBridge
 {
 
     /// <summary>
-    /// Exposes runtime GCHandles to native code as 32-bit values, separate from the numeric handles
+    /// Exposes runtime GCHandles to native code as 64-bit values, separate from the numeric handles
     /// of GCHandledObjects. The methods ending in GC convert between the two kinds by way of the
     /// object, and 0 stands for no handle.
     /// </summary>
