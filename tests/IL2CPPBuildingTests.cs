@@ -64,6 +64,9 @@ public class IL2CPPBuildingTests
     {
         Assert.IsType<GccIL2CPPOutputBuilder>(IL2CPPOutputBuilder.BuilderFor("native"));
         Assert.IsType<EmscriptenIL2CPPOutputBuilder>(IL2CPPOutputBuilder.BuilderFor("emscripten"));
+        Assert.IsType<ClangIL2CPPOutputBuilder>(IL2CPPOutputBuilder.BuilderFor("Clang"));
+        Assert.IsType<MsvcDesktopIL2CPPOutputBuilder>(IL2CPPOutputBuilder.BuilderFor("MsvcDesktop"));
+        Assert.IsType<MsvcWinRtIL2CPPOutputBuilder>(IL2CPPOutputBuilder.BuilderFor("MsvcWinRt"));
         Assert.Null(IL2CPPOutputBuilder.BuilderFor("none"));
         Assert.Throws<ArgumentException>(() => IL2CPPOutputBuilder.BuilderFor("Nonexistent"));
 

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using NiceIO;
 using Unity.IL2CPP.Common;
 
@@ -21,9 +22,14 @@ namespace Unity.IL2CPP.Building
         {
         }
 
+        // Only an Intel host's gcc takes the width flag; gcc on Arm64 rejects -m32 and -m64.
+        static bool HostTakesWidthFlag => RuntimeInformation.OSArchitecture == Architecture.X86 || RuntimeInformation.OSArchitecture == Architecture.X64;
+
         protected override Shell.ExecuteArgs MakeLinkerExecuteArgs(IEnumerable<NPath> objectFiles)
         {
-            var args = new List<string> { _architecture.Bits == 32 ? "-m32" : "-m64", "-o", _outFile.InQuotes() };
+            var args = new List<string> { "-o", _outFile.InQuotes() };
+            if (HostTakesWidthFlag)
+                args.Insert(0, _architecture.Bits == 32 ? "-m32" : "-m64");
             args.AddRange(objectFiles.InQuotes());
             // Libraries follow the objects, so the objects' undefined symbols resolve against them.
             args.AddRange(StaticLibraries());
@@ -72,7 +78,8 @@ namespace Unity.IL2CPP.Building
 
         protected override IEnumerable<string> CompileFlagsFor(NPath sourceFile)
         {
-            yield return _architecture.Bits == 32 ? "-m32" : "-m64";
+            if (HostTakesWidthFlag)
+                yield return _architecture.Bits == 32 ? "-m32" : "-m64";
 
             foreach (var includeDir in _includeDirs)
                 yield return "-I" + includeDir.InQuotes(SlashMode.Native);

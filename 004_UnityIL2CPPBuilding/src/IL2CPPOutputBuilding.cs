@@ -14,6 +14,10 @@ namespace Unity.IL2CPP.Building
 {
     public class ClangIL2CPPOutputBuilder : IL2CPPOutputBuilder
     {
+        public ClangIL2CPPOutputBuilder() : this(GetCurrentArchitecture())
+        {
+        }
+
         public ClangIL2CPPOutputBuilder(IArchitecture architecture) : base(architecture)
         {
         }

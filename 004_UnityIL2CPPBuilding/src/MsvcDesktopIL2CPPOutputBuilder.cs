@@ -15,6 +15,10 @@ namespace Unity.IL2CPP.Building
             get { return new Version(10, 0); }
         }
 
+        public MsvcDesktopIL2CPPOutputBuilder() : this(GetCurrentArchitecture())
+        {
+        }
+
         public MsvcDesktopIL2CPPOutputBuilder(IArchitecture architecture) : base(architecture)
         {
         }

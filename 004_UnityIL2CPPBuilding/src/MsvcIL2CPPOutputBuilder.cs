@@ -179,6 +179,10 @@ namespace Unity.IL2CPP.Building
             }
         }
 
+        public MsvcWinRtIL2CPPOutputBuilder() : this(GetCurrentArchitecture())
+        {
+        }
+
         public MsvcWinRtIL2CPPOutputBuilder(IArchitecture architecture)
             : base(architecture)
         {
