@@ -10,6 +10,7 @@ namespace Tests {
     // The bridge's services are static, so these tests share one bridge and run one after another.
     public unsafe class WinRTBridgeTests {
         public class Player : UnityEngine.MonoBehaviour { }
+        public class Level : UnityEngine.MonoBehaviour { public int score; public float speed; public string title; public bool open; public List<int> waves; public Player boss; }
 
         static readonly IBridge bridge = WinRTBridge.WinRTBridge.GetInstance();
         static readonly List<byte> stream = new List<byte>();
@@ -17,31 +18,32 @@ namespace Tests {
         static readonly Dictionary<int, object> objectsById = new Dictionary<int, object>();
         static int readPosition, readInstance;
 
-        [DllImport("libc")]
-        static extern IntPtr mmap(IntPtr address, UIntPtr length, int protection, int flags, int fd, IntPtr offset);
-
         static long Handle(object o) { return bridge.GCHandles.GetObjectGC(bridge.GCHandles.Create(o)); }
         static object Resolve(long handle) { return bridge.GCHandles.GetObject(bridge.GCHandles.CreateGC(handle)); }
 
         static readonly IntPtr* table = CreateTable();
 
-        // The bridge takes the table's address as an int, as a 32-bit player would, so it is
-        // placed below 2 GB.
+        // Each test starts on an empty native stream.
+        public WinRTBridgeTests() { stream.Clear(); instanceIds.Clear(); readPosition = readInstance = 0; }
+
         static IntPtr* CreateTable() {
             bridge.Utils.LoadAssemblies("UnityEngine.dll");
-            const int readWrite = 3, privateAnonymous32Bit = 0x2 | 0x20 | 0x40;
-            var table = (IntPtr*)mmap(IntPtr.Zero, (UIntPtr)(25 * IntPtr.Size), readWrite, privateAnonymous32Bit, -1, IntPtr.Zero);
-            bridge.MethodTools.InitializeFunctionTable((int)table);
+            var table = (IntPtr*)Marshal.AllocHGlobal(25 * IntPtr.Size);
+            bridge.MethodTools.InitializeFunctionTable((long)table);
             return table;
         }
 
         [UnmanagedCallersOnly] static void Align() { }
         [UnmanagedCallersOnly] static void IgnoreStruct(long ptr) { }
         [UnmanagedCallersOnly] static void WritePPtr(int instanceID) { instanceIds.Add(instanceID); }
-        [UnmanagedCallersOnly] static long ReadPPtr() { return Handle(objectsById[instanceIds[readInstance++]]); }
-        [UnmanagedCallersOnly] static long Remap(int oldInstanceId) { return Handle(objectsById[oldInstanceId + 1]); }
-        [UnmanagedCallersOnly] static void Write(long ptr, int size) { var b = new byte[size]; Marshal.Copy((IntPtr)ptr, b, 0, size); stream.AddRange(b); }
-        [UnmanagedCallersOnly] static void Read(long ptr, int size) { Marshal.Copy(stream.ToArray(), readPosition, (IntPtr)ptr, size); readPosition += size; }
+        [UnmanagedCallersOnly] static long ReadPPtr() { return ReadObject(); }
+        [UnmanagedCallersOnly] static long Remap(int oldInstanceId) { return Replace(oldInstanceId); }
+        [UnmanagedCallersOnly] static void Write(long ptr, int size) { WriteBytes(ptr, size); }
+        [UnmanagedCallersOnly] static void Read(long ptr, int size) { ReadBytes(ptr, size); }
+        static long ReadObject() { return Handle(objectsById[instanceIds[readInstance++]]); }
+        static long Replace(int oldInstanceId) { return Handle(objectsById[oldInstanceId + 1]); }
+        static void WriteBytes(long ptr, int size) { var b = new byte[size]; Marshal.Copy((IntPtr)ptr, b, 0, size); stream.AddRange(b); }
+        static void ReadBytes(long ptr, int size) { Marshal.Copy(stream.ToArray(), readPosition, (IntPtr)ptr, size); readPosition += size; }
 
         [Fact]
         public void GCHandlesResolveTheirObjectAndZeroStandsForNone() {
@@ -181,5 +183,49 @@ namespace Tests {
             Assert.Same(objectsById[8], UnityEngine.Serialization.PPtrRemapper.Instance.GetNewInstanceToReplaceOldInstance(player));
             Assert.Null(UnityEngine.Serialization.PPtrRemapper.Instance.GetNewInstanceToReplaceOldInstance("not an engine object"));
         }
-    }
+    
+
+        [Fact]
+        public void MonoBehaviourFieldsRoundTripRemapAndAreListedWhenReadingFails() {
+            IMonoBehaviourSerialization serialization = WinRTBridge.WinRTBridge.GetInstance().MonoBehaviourSerialization;
+            serialization.SetNativeWriter(bridge.CreateSerializationWriter((ptr, size, align) => WriteBytes(ptr, size), instanceIds.Add, null, null, null));
+            serialization.SetNativeReader(bridge.CreateSerializationReader((ptr, size, align) => ReadBytes(ptr, size), ReadObject, null, null, null));
+            serialization.SetNativeRemapper(Replace);
+            objectsById[20] = new Player { m_InstanceID = 20 };
+            objectsById[21] = new Player { m_InstanceID = 21 };
+            serialization.Serialize(Handle(new Level { score = 3, speed = 1.5f, title = "cave", open = true, waves = new List<int> { 4, 5 }, boss = (Player)objectsById[20] }));
+
+            var level = new Level();
+            serialization.Deserialize(Handle(level));
+            Assert.Equal((3, 1.5f, "cave", true), (level.score, level.speed, level.title, level.open));
+            Assert.Equal(new List<int> { 4, 5 }, level.waves);
+            Assert.Same(objectsById[20], level.boss);
+            serialization.Remap(Handle(level));
+            Assert.Same(objectsById[21], level.boss);
+
+            var listed = new List<string>();
+            bridge.ExceptionHandling.SetupExceptionHandler((handle, message) => listed.Add(serialization.OutputFieldsOfLastSerializable()));
+            serialization.Deserialize(Handle(new Level()));
+            Assert.Equal(6, listed.Count);
+            Assert.Contains("   System.Int32 score", listed[0]);
+            Assert.Equal("", serialization.OutputFieldsOfLastSerializable());
+        }
+
+        [Fact]
+        public void PhoneKeyboardTakesTypedTextAndGeolocatorCallsBothCallbacks() {
+            var grid = new System.Windows.Controls.DrawingSurfaceBackgroundGrid();
+            bridge.Control = grid;
+            IWP8Keyboard keyboard = bridge.WP8Utility.CreateKeyboard();
+            keyboard.Show("abc", WP8KeyboardType.Default, false, false, false);
+            ((System.Windows.Controls.TextBox)grid.Children[0]).Text = "abcd";
+            Assert.Equal("abcd", keyboard.Text);
+            keyboard.Hide();
+            Assert.False(keyboard.IsActive);
+            Assert.Empty(grid.Children);
+
+            var calls = new List<string>();
+            bridge.WP8Utility.SetupGeolocator(enable => calls.Add("enabled " + enable), (geolocator, position) => calls.Add("position " + (position != null)));
+            Assert.Equal(new[] { "enabled True", "position True" }, calls);
+        }
+}
 }

@@ -16,6 +16,17 @@ namespace ExampleHost
     {
     }
 
+    // A script whose fields the MonoBehaviour serialization saves, loads and remaps.
+    public class Level : UnityEngine.MonoBehaviour
+    {
+        public int score;
+        public float speed;
+        public string title;
+        public bool open;
+        public List<int> waves;
+        public Player boss;
+    }
+
     static unsafe class Program
     {
         static IBridge bridge;
@@ -25,17 +36,6 @@ namespace ExampleHost
         static int readPosition, readInstance;
         static Player replacement;
         static readonly long ignoredStruct = (long)(delegate* unmanaged<long, void>)&IgnoreStruct;
-
-        // The bridge was written for a 32-bit player and takes some native addresses as int, so
-        // the native tables it fills are placed below 2 GB.
-        [DllImport("libc")]
-        static extern IntPtr mmap(IntPtr address, UIntPtr length, int protection, int flags, int fd, IntPtr offset);
-
-        static int AllocateLow(int size)
-        {
-            const int readWrite = 3, privateAnonymous32Bit = 0x2 | 0x20 | 0x40;
-            return mmap(IntPtr.Zero, (UIntPtr)size, readWrite, privateAnonymous32Bit, -1, IntPtr.Zero).ToInt32();
-        }
 
         static long Handle(object o) { return bridge.GCHandles.GetObjectGC(bridge.GCHandles.Create(o)); }
 
@@ -47,15 +47,20 @@ namespace ExampleHost
             return o;
         }
 
-        // The native side of serialization: a byte stream and the instance ids written beside it.
+        // The native side of serialization: a byte stream and the instance ids written beside it,
+        // reached through function pointers (the weaver path) or through delegates.
         [UnmanagedCallersOnly] static void Align() { }
         [UnmanagedCallersOnly] static void IgnoreStruct(long ptr) { }
         [UnmanagedCallersOnly] static void WritePPtr(int instanceID) { instanceIds.Add(instanceID); }
-        [UnmanagedCallersOnly] static long ReadPPtr() { return Handle(objectsById[instanceIds[readInstance++]]); }
-        [UnmanagedCallersOnly] static long Remap(int oldInstanceId) { return Handle(replacement); }
+        [UnmanagedCallersOnly] static long ReadPPtr() { return ReadObject(); }
+        [UnmanagedCallersOnly] static long Remap(int oldInstanceId) { return Replace(oldInstanceId); }
+        [UnmanagedCallersOnly] static void Write(long ptr, int size) { WriteBytes(ptr, size); }
+        [UnmanagedCallersOnly] static void Read(long ptr, int size) { ReadBytes(ptr, size); }
 
-        [UnmanagedCallersOnly]
-        static void Write(long ptr, int size)
+        static long ReadObject() { return Handle(objectsById[instanceIds[readInstance++]]); }
+        static long Replace(int oldInstanceId) { return Handle(replacement); }
+
+        static void WriteBytes(long ptr, int size)
         {
             var bytes = new byte[size];
             if (size > 0)
@@ -63,8 +68,7 @@ namespace ExampleHost
             stream.AddRange(bytes);
         }
 
-        [UnmanagedCallersOnly]
-        static void Read(long ptr, int size)
+        static void ReadBytes(long ptr, int size)
         {
             Marshal.Copy(stream.ToArray(), readPosition, (IntPtr)ptr, size);
             readPosition += size;
@@ -107,14 +111,14 @@ namespace ExampleHost
             bridge.Marshalling.MarshallManagedAnimatorControllerParameter(parameter, 99);
 
             // Assembly provider and utils.
-            int metadata = bridge.Utils.LoadAssemblies("UnityEngine.dll\nExampleHost.dll\nMissing.dll");
+            long metadata = bridge.Utils.LoadAssemblies("UnityEngine.dll\nExampleHost.dll\nMissing.dll");
             Console.WriteLine("assembly provider: metadata pointer " + metadata + ", error: " + (bridge.Utils.LoadAssembliesError ?? "none"));
             Console.WriteLine("utils: platform invoke supported " + bridge.Utils.IsPlatformInvokeSupported() + ", same object " + bridge.Utils.CompareObjects(playerHandle, Handle(player)) + ", max generation " + bridge.Utils.GCMaxGeneration());
 
             // Method tools: the function table, then the bridge's own entries called through it.
-            int table = AllocateLow(25 * IntPtr.Size);
-            bridge.MethodTools.InitializeFunctionTable(table);
-            bridge.MethodTools.InitializeFuncPtrs(AllocateLow(16));
+            IntPtr table = Marshal.AllocHGlobal(25 * IntPtr.Size);
+            bridge.MethodTools.InitializeFunctionTable((long)table);
+            bridge.MethodTools.InitializeFuncPtrs((long)Marshal.AllocHGlobal(16));
             var entries = (IntPtr*)table;
             var getObjectTypeId = (delegate* unmanaged<long, int>)entries[19];
             var getSystemTypeHandle = (delegate* unmanaged<int, long>)entries[18];
@@ -158,6 +162,30 @@ namespace ExampleHost
             Console.WriteLine("serialization reader: " + reader.ReadInt32() + ", \"" + reader.ReadString() + "\", object with instance id " + ((UnityEngine.Object)reader.ReadUnityEngineObject()).m_InstanceID);
             var remapped = (UnityEngine.Object)UnityEngine.Serialization.PPtrRemapper.Instance.GetNewInstanceToReplaceOldInstance(player);
             Console.WriteLine("serialization remapper: instance id " + player.m_InstanceID + " replaced by " + remapped.m_InstanceID);
+
+            // MonoBehaviour serialization through delegates, on the same stream.
+            IMonoBehaviourSerialization serialization = bridge.MonoBehaviourSerialization;
+            serialization.SetNativeWriter(bridge.CreateSerializationWriter((ptr, size, align) => WriteBytes(ptr, size), instanceIds.Add, null, null, null));
+            serialization.SetNativeReader(bridge.CreateSerializationReader((ptr, size, align) => ReadBytes(ptr, size), ReadObject, null, null, null));
+            serialization.SetNativeRemapper(Replace);
+            var level = new Level { score = 250, speed = 1.5f, title = "the cave", open = true, waves = new List<int> { 3, 5, 8 }, boss = player };
+            serialization.Serialize(Handle(level));
+            var loaded = new Level();
+            serialization.Deserialize(Handle(loaded));
+            Console.WriteLine("monobehaviour serialization: read back score " + loaded.score + ", speed " + loaded.speed + ", title \"" + loaded.title + "\", open " + loaded.open + ", waves [" + string.Join(", ", loaded.waves) + "], boss with instance id " + loaded.boss.m_InstanceID);
+            serialization.Remap(Handle(loaded));
+            Console.WriteLine("monobehaviour serialization: remapped boss has instance id " + loaded.boss.m_InstanceID);
+
+            // Reading again, from a stream that has run out: each field's error reaches the handler
+            // while the fields being read can still be listed.
+            int errors = 0;
+            string fields = null;
+            bridge.ExceptionHandling.SetupExceptionHandler((handle, message) => { errors++; fields = serialization.OutputFieldsOfLastSerializable(); });
+            serialization.Deserialize(Handle(new Level()));
+            Console.Write("monobehaviour serialization: reading past the end reported " + errors + " errors; " + fields);
+
+            // The phone services, as the phone's player uses them.
+            Phone.Run(bridge);
 
             bridge.GCHandles.Release(gcHandle);
             bridge.GCHandledObjects.FreeHandles();

@@ -47,27 +47,27 @@ namespace WinRTBridge
         {
             // Each write passes the address of the parameter copy, its size and whether that type
             // should be aligned, so the callback must use the bytes before this method returns.
-            _serializationWriter_Write((int)&value, sizeof(byte), Serialization.ShouldAlign(typeof(byte)));
+            _serializationWriter_Write((long)&value, sizeof(byte), Serialization.ShouldAlign(typeof(byte)));
         }
 
         internal unsafe void WriteInt32(Int32 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Int32), Serialization.ShouldAlign(typeof(Int32)));
+            _serializationWriter_Write((long)&value, sizeof(Int32), Serialization.ShouldAlign(typeof(Int32)));
         }
 
         internal unsafe void WriteUInt32(UInt32 value)
         {
-            _serializationWriter_Write((int)&value, sizeof(UInt32), Serialization.ShouldAlign(typeof(UInt32)));
+            _serializationWriter_Write((long)&value, sizeof(UInt32), Serialization.ShouldAlign(typeof(UInt32)));
         }
 
         internal unsafe void WriteSingle(Single value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Single), Serialization.ShouldAlign(typeof(Single)));
+            _serializationWriter_Write((long)&value, sizeof(Single), Serialization.ShouldAlign(typeof(Single)));
         }
 
         internal unsafe void WriteDouble(Double value)
         {
-            _serializationWriter_Write((int)&value, sizeof(Double), Serialization.ShouldAlign(typeof(Double)));
+            _serializationWriter_Write((long)&value, sizeof(Double), Serialization.ShouldAlign(typeof(Double)));
         }
 
         internal void WriteString(String value)
@@ -86,7 +86,7 @@ namespace WinRTBridge
                 WriteInt32(cstr.Length);
 
                 var handle = GCHandle.Alloc(cstr, GCHandleType.Pinned);
-                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt32(), cstr.Length, Serialization.ShouldAlign(typeof(String)));
+                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt64(), cstr.Length, Serialization.ShouldAlign(typeof(String)));
                 handle.Free();
             }
         }
@@ -95,7 +95,7 @@ namespace WinRTBridge
         {
             byte boolean = (value ? (byte) 1 : (byte) 0);
             // The bool is written as one byte holding 1 or 0 and takes byte's alignment flag.
-            _serializationWriter_Write((int)&boolean, sizeof(byte), Serialization.ShouldAlign(typeof(byte)));
+            _serializationWriter_Write((long)&boolean, sizeof(byte), Serialization.ShouldAlign(typeof(byte)));
         }
 
         internal void WriteGenericList(Type type, object value)
@@ -167,16 +167,16 @@ namespace WinRTBridge
         /// </summary>
         internal void WriteEnum(object value) { WriteInt32((Int32)value);  }
 
-        internal void WriteGUIStyle(GUIStyle value) { _serializationWriter_WriteGUIStyle(value.m_Ptr.ToInt32()); }
+        internal void WriteGUIStyle(GUIStyle value) { _serializationWriter_WriteGUIStyle(value.m_Ptr.ToInt64()); }
 
-        internal void WriteRectOffset(RectOffset value) { _serializationWriter_WriteRectOffset(value.m_Ptr.ToInt32()); }
+        internal void WriteRectOffset(RectOffset value) { _serializationWriter_WriteRectOffset(value.m_Ptr.ToInt64()); }
 
-        internal void WriteAnimationCurve(AnimationCurve value) { _serializationWriter_WriteAnimationCurve(value.m_Ptr.ToInt32()); }
+        internal void WriteAnimationCurve(AnimationCurve value) { _serializationWriter_WriteAnimationCurve(value.m_Ptr.ToInt64()); }
 
         internal void WriteStruct(Type type, object value)
         {
             var handle = GCHandle.Alloc(value, GCHandleType.Pinned);
-            _serializationWriter_Write((int)handle.AddrOfPinnedObject(), Marshal.SizeOf(type), Serialization.ShouldAlign(type));
+            _serializationWriter_Write((long)handle.AddrOfPinnedObject(), Marshal.SizeOf(type), Serialization.ShouldAlign(type));
             handle.Free();
         }
 

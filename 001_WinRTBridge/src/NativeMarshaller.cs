@@ -34,16 +34,16 @@ namespace WinRTBridge
         /// <summary>
         /// Signature of the function pointer returned by
         /// GetMarshalFirstFieldIntoNativePtrDelegatePtr: it takes a GC handle as a long and returns
-        /// that object's native pointer narrowed to int.
+        /// that object's native pointer as a long.
         /// </summary>
-        internal delegate int MarshalFirstFieldIntoNativePtrDelegate(long instance);
+        internal delegate long MarshalFirstFieldIntoNativePtrDelegate(long instance);
 
         /// <summary>
         /// Signature of the function pointer returned by
-        /// GetMarshalNativePtrIntoFirstFieldDelegatePtr: it takes a GC handle and an int pointer to
+        /// GetMarshalNativePtrIntoFirstFieldDelegatePtr: it takes a GC handle and a long pointer to
         /// store into that object.
         /// </summary>
-        internal delegate void MarshalNativePtrIntoFirstFieldDelegate(long instance, int ptr);
+        internal delegate void MarshalNativePtrIntoFirstFieldDelegate(long instance, long ptr);
 
         /// <summary>
         /// Lookups use the exact result of GetType(), so a subclass of a listed type is not found.
@@ -133,12 +133,12 @@ namespace WinRTBridge
         /// Writes a native pointer into the instance through the table. Failures go to
         /// ExceptionBridge with the type name instead of propagating back to the native caller.
         /// </summary>
-        public void MarshalNativePtrIntoFirstField(object instance, int ptr)
+        public void MarshalNativePtrIntoFirstField(object instance, long ptr)
         {
             try
             {
-                // The int is widened to IntPtr, matching the width that
-                // MarshalFirstFieldIntoNativePtr returns through ToInt32.
+                // The long becomes an IntPtr, matching the width that
+                // MarshalFirstFieldIntoNativePtr returns through ToInt64.
                 _intPtrMarshallers[instance.GetType()]
                     .SetIntPtr(instance, new IntPtr(ptr));
             }
@@ -152,14 +152,12 @@ namespace WinRTBridge
         /// Returns 0 to native code whenever the lookup or the read fails, so the caller sees a
         /// null pointer instead of an exception.
         /// </summary>
-        public int MarshalFirstFieldIntoNativePtr(object instance)
+        public long MarshalFirstFieldIntoNativePtr(object instance)
         {
-            int result;
+            long result;
             try
             {
-                // On a 64-bit process, ToInt32 throws OverflowException for a pointer outside int
-                // range; that also lands in the catch and yields 0.
-                result = _intPtrMarshallers[instance.GetType()].GetIntPtr(instance).ToInt32();
+                result = _intPtrMarshallers[instance.GetType()].GetIntPtr(instance).ToInt64();
             }
             catch (Exception value)
             {
@@ -173,23 +171,23 @@ namespace WinRTBridge
         /// These handle-taking forms are what the two exported delegates wrap. They resolve the
         /// long handle to its object and forward it to the object-based methods above.
         /// </summary>
-        public void MarshalNativePtrIntoFirstFieldGC(long instance, int ptr)
+        public void MarshalNativePtrIntoFirstFieldGC(long instance, long ptr)
         {
             MarshalNativePtrIntoFirstField(GCHandledObjects.GCHandleToObject(instance), ptr);
         }
 
-        public int MarshalFirstFieldIntoNativePtrGC(long instance)
+        public long MarshalFirstFieldIntoNativePtrGC(long instance)
         {
             return MarshalFirstFieldIntoNativePtr(GCHandledObjects.GCHandleToObject(instance));
         }
 
         /// <summary>
-        /// Returns the unmanaged entry point for MarshalFirstFieldIntoNativePtrGC as an int, or 0
+        /// Returns the unmanaged entry point for MarshalFirstFieldIntoNativePtrGC as a long, or 0
         /// if any step throws.
         /// </summary>
-        public int GetMarshalFirstFieldIntoNativePtrDelegatePtr()
+        public long GetMarshalFirstFieldIntoNativePtrDelegatePtr()
         {
-            int result;
+            long result;
             try
             {
                 // The delegate is stored in the field before its pointer is taken, so the instance
@@ -197,7 +195,7 @@ namespace WinRTBridge
                 _marshalFirstFieldIntoNativePtrDelegate =
                     MarshalFirstFieldIntoNativePtrGC;
                 IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate<MarshalFirstFieldIntoNativePtrDelegate>(_marshalFirstFieldIntoNativePtrDelegate);
-                result = functionPointerForDelegate.ToInt32();
+                result = functionPointerForDelegate.ToInt64();
             }
             catch (Exception value)
             {
@@ -211,14 +209,14 @@ namespace WinRTBridge
         /// Same as the getter above, but for MarshalNativePtrIntoFirstFieldGC, which stores a
         /// pointer instead of reading one.
         /// </summary>
-        public int GetMarshalNativePtrIntoFirstFieldDelegatePtr()
+        public long GetMarshalNativePtrIntoFirstFieldDelegatePtr()
         {
-            int result;
+            long result;
             try
             {
                 _marshalNativePtrIntoFirstFieldDelegate = MarshalNativePtrIntoFirstFieldGC;
                 IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate<MarshalNativePtrIntoFirstFieldDelegate>(_marshalNativePtrIntoFirstFieldDelegate);
-                result = functionPointerForDelegate.ToInt32();
+                result = functionPointerForDelegate.ToInt64();
             }
             catch (Exception value)
             {
@@ -296,16 +294,16 @@ namespace WinRTBridge
         }
 
         /// <summary>
-        /// Resolves the handle and returns the request's native pointer as int, or 0 when the
+        /// Resolves the handle and returns the request's native pointer as long, or 0 when the
         /// handle yields null. A handle to a different type makes the cast throw, and this method
         /// does not catch that.
         /// </summary>
-        public int MarshalGetAssetBundleCreateRequestPtr(long so)
+        public long MarshalGetAssetBundleCreateRequestPtr(long so)
         {
             AssetBundleCreateRequest val = (AssetBundleCreateRequest)GCHandledObjects.GCHandleToObject(so);
             if (val != null)
             {
-                return val.m_Ptr.ToInt32();
+                return val.m_Ptr.ToInt64();
             }
             return 0;
         }
@@ -313,12 +311,12 @@ namespace WinRTBridge
         /// <summary>
         /// Same pattern as above, for a Coroutine's native pointer.
         /// </summary>
-        public int MarshallGetManagedCoroutinePtr(long so)
+        public long MarshallGetManagedCoroutinePtr(long so)
         {
             Coroutine val = (Coroutine)GCHandledObjects.GCHandleToObject(so);
             if (val != null)
             {
-                return val.m_Ptr.ToInt32();
+                return val.m_Ptr.ToInt64();
             }
             return 0;
         }
@@ -326,12 +324,12 @@ namespace WinRTBridge
         /// <summary>
         /// Same pattern, for a WWW object's native pointer.
         /// </summary>
-        public int MarshallGetManagedWWWPtr(long so)
+        public long MarshallGetManagedWWWPtr(long so)
         {
             WWW val = (WWW)GCHandledObjects.GCHandleToObject(so);
             if (val != null)
             {
-                return val.m_Ptr.ToInt32();
+                return val.m_Ptr.ToInt64();
             }
             return 0;
         }
@@ -550,7 +548,7 @@ namespace WinRTBridge
         /// arrives as object and is cast to string, and typeId is turned into a Type through
         /// BridgeTypeInformation.
         /// </summary>
-        public void MarshallNativeAssetBundleRequestTo(int ptr, long assetBundle, object path, int typeId, long dest)
+        public void MarshallNativeAssetBundleRequestTo(long ptr, long assetBundle, object path, int typeId, long dest)
         {
             AssetBundleRequest assetBundleRequest = (AssetBundleRequest)GCHandledObjects.GCHandleToObject(dest);
             if (assetBundleRequest != null)
@@ -579,7 +577,7 @@ namespace WinRTBridge
         /// <summary>
         /// Same as the asset bundle request above, but without an asset bundle field.
         /// </summary>
-        public void MarshallNativeResourceRequestTo(int ptr, object path, int typeId, long dest)
+        public void MarshallNativeResourceRequestTo(long ptr, object path, int typeId, long dest)
         {
             ResourceRequest resourceRequest = (ResourceRequest)GCHandledObjects.GCHandleToObject(dest);
             if (resourceRequest != null)
@@ -594,7 +592,7 @@ namespace WinRTBridge
         /// Sets the native pointer and the corner array of an existing path, and does nothing if
         /// dest yields null.
         /// </summary>
-        public void MarshallNativeNavMashPathTo(int ptr, long corners, long dest)
+        public void MarshallNativeNavMashPathTo(long ptr, long corners, long dest)
         {
             NavMeshPath navMeshPath = (NavMeshPath)GCHandledObjects.GCHandleToObject(dest);
             if (navMeshPath != null)
@@ -608,7 +606,7 @@ namespace WinRTBridge
         /// Only handles AnimationState: it stores the pointer into the object named by dest, and a
         /// handle to any other type fails the cast.
         /// </summary>
-        public void MarshallNativeVoidPtrTo(int ptr, long dest)
+        public void MarshallNativeVoidPtrTo(long ptr, long dest)
         {
             AnimationState animationState = (AnimationState)GCHandledObjects.GCHandleToObject(dest);
             if (animationState != null)
@@ -641,7 +639,7 @@ namespace WinRTBridge
         /// Stores the native pointer into an existing AsyncOperation, and does nothing if dest
         /// yields null.
         /// </summary>
-        public void MarshallNativeAsyncOperationPtrTo(int ptr, long dest)
+        public void MarshallNativeAsyncOperationPtrTo(long ptr, long dest)
         {
             AsyncOperation asyncOperation = (AsyncOperation)GCHandledObjects.GCHandleToObject(dest);
             if (asyncOperation != null)

@@ -48,37 +48,37 @@ namespace WinRTBridge
         internal unsafe byte ReadByte()
         {
             byte value;
-            // Addresses are passed as int, so the native side receives 32-bit pointers; a stack
+            // Addresses are passed as long, so the native side receives 64-bit pointers; a stack
             // local needs no pinning.
-            _serializationReader_Read((int)&value, 1, Serialization.ShouldAlign(typeof(byte)));
+            _serializationReader_Read((long)&value, 1, Serialization.ShouldAlign(typeof(byte)));
             return value;
         }
 
         internal unsafe int ReadInt32()
         {
             int value;
-            _serializationReader_Read((int)&value, 4, Serialization.ShouldAlign(typeof(int)));
+            _serializationReader_Read((long)&value, 4, Serialization.ShouldAlign(typeof(int)));
             return value;
         }
 
         internal unsafe uint ReadUInt32()
         {
             uint value ;
-            _serializationReader_Read((int)&value, 4, Serialization.ShouldAlign(typeof(uint)));
+            _serializationReader_Read((long)&value, 4, Serialization.ShouldAlign(typeof(uint)));
             return value;
         }
 
         internal unsafe float ReadSingle()
         {
             float value;
-            _serializationReader_Read((int)&value, 4, Serialization.ShouldAlign(typeof(float)));
+            _serializationReader_Read((long)&value, 4, Serialization.ShouldAlign(typeof(float)));
             return value;
         }
 
         internal unsafe double ReadDouble()
         {
             double value;
-            _serializationReader_Read((int)&value, 8, Serialization.ShouldAlign(typeof(double)));
+            _serializationReader_Read((long)&value, 8, Serialization.ShouldAlign(typeof(double)));
             return value;
         }
 
@@ -90,7 +90,7 @@ namespace WinRTBridge
             int length = ReadInt32();
             byte[] sBytes = new byte[length];
             GCHandle hand = GCHandle.Alloc(sBytes, GCHandleType.Pinned);
-            _serializationReader_Read((int) hand.AddrOfPinnedObject(), (int) length, Serialization.ShouldAlign(typeof(string)));
+            _serializationReader_Read((long) hand.AddrOfPinnedObject(), (int) length, Serialization.ShouldAlign(typeof(string)));
             hand.Free();
             
             string res = Encoding.UTF8.GetString(sBytes, 0, length);
@@ -101,7 +101,7 @@ namespace WinRTBridge
         {
             byte num;
             // Any nonzero byte reads as true.
-            _serializationReader_Read((int)&num, 1, Serialization.ShouldAlign(typeof(byte)));
+            _serializationReader_Read((long)&num, 1, Serialization.ShouldAlign(typeof(byte)));
             return (uint)num > 0U;
         }
 
@@ -143,7 +143,7 @@ namespace WinRTBridge
             // for the pinned handle to be allowed, and the same box is returned.
             object value = Activator.CreateInstance(type);
             var handle = GCHandle.Alloc(value, GCHandleType.Pinned);
-            _serializationReader_Read((int)handle.AddrOfPinnedObject(), Marshal.SizeOf(type), Serialization.ShouldAlign(type));
+            _serializationReader_Read((long)handle.AddrOfPinnedObject(), Marshal.SizeOf(type), Serialization.ShouldAlign(type));
             handle.Free();
             return value;
         }
@@ -156,9 +156,9 @@ namespace WinRTBridge
 
         internal object ReadUnityEngineObject()
         {
-            // The native side returns a handle index, which GCHandledObjects turns back into the
+            // The native side returns a GC handle, which GCHandledObjects turns back into the
             // managed object.
-            int newIndex = _serializationReaderReadPPtr();
+            long newIndex = _serializationReaderReadPPtr();
             return GCHandledObjects.GCHandleToObject(newIndex);
         }
 
@@ -167,7 +167,7 @@ namespace WinRTBridge
             GUIStyle s = new GUIStyle();
             // A managed GUIStyle is created first, and the native side fills the object behind its
             // m_Ptr.
-            _serializationReaderReadGUIStyle(s.m_Ptr.ToInt32());
+            _serializationReaderReadGUIStyle(s.m_Ptr.ToInt64());
 
             return s;
         }
@@ -175,7 +175,7 @@ namespace WinRTBridge
         internal object ReadRectOffset()
         {
             RectOffset s = new RectOffset();
-            _serializationReaderReadRectOffset(s.m_Ptr.ToInt32());
+            _serializationReaderReadRectOffset(s.m_Ptr.ToInt64());
             return s;
         }
 

@@ -28,14 +28,14 @@ namespace WinRTBridge
             return global::System.Diagnostics.Debugger.IsAttached;
         }
         
-        public global::System.Int32 LoadAssemblies(global::System.String assemblies)
+        public global::System.Int64 LoadAssemblies(global::System.String assemblies)
         {
             try
             {
                 // Splitting on both '\n' and '\r' and dropping empty entries means "A\r\nB\n"
                 // yields only "A" and "B".
                 string[] assemblyNames = assemblies.Split(new char[] { '\n', '\r' }, global::System.StringSplitOptions.RemoveEmptyEntries);
-                return AssemblyProvider.LoadAssemblies(assemblyNames).ToInt32();
+                return AssemblyProvider.LoadAssemblies(assemblyNames).ToInt64();
             }
             catch (Exception ex)
             {

@@ -845,11 +845,11 @@ namespace WinRTBridge
 
         /// <summary>
         /// Compares native code's view of a handle with managed state: the decoded block id and
-        /// slot, the current reference count, the block's pinned address truncated to 32 bits, and
+        /// slot, the current reference count, the block's pinned address, and
         /// the identity hash of the slot's object. The first mismatch throws inside the try and is
         /// reported through ExceptionBridge instead of propagating.
         /// </summary>
-        public void ValidateObject(global::System.Int64 handleId, global::System.Int32 blockId, global::System.Int32 handleIdInBlock, global::System.Int32 referenceCount, global::System.Int32 ptrToReferences)
+        public void ValidateObject(global::System.Int64 handleId, global::System.Int32 blockId, global::System.Int32 handleIdInBlock, global::System.Int32 referenceCount, global::System.Int64 ptrToReferences)
         {
             try
             {
@@ -873,7 +873,7 @@ namespace WinRTBridge
                 if (referenceCount != _referenceCount)
                     throw new global::System.Exception("ValidateObject: referenceCount");
 
-                if (ptrToReferences != block.PtrToReferences.ToInt32())
+                if (ptrToReferences != block.PtrToReferences.ToInt64())
                     throw new global::System.Exception("ValidateObject: ptrToReferences");
 
                 var o = block.Handles[handleIdInBlock];

@@ -53,10 +53,10 @@ namespace WinRTBridge
         IsDebuggerAttachedDelegate isDebuggerAttachedDelegate;
 
         /// <summary>
-        /// Passes a native address, received as an Int32, to the static Initialize(IntPtr) method
+        /// Passes a native address, received as an Int64, to the static Initialize(IntPtr) method
         /// of UnityEngine.Internal.$FuncPtrs through reflection.
         /// </summary>
-        public void InitializeFuncPtrs (int funcPtrs)
+        public void InitializeFuncPtrs (long funcPtrs)
         {
             // Passing true makes GetType throw when the type is absent from the UnityEngine
             // assembly, instead of returning null.
@@ -70,8 +70,8 @@ namespace WinRTBridge
                                                           new Type[] { typeof (IntPtr) },
                                                           null);
 
-            // The target is null because Initialize is static; new IntPtr(funcPtrs) widens the
-            // Int32 address to the platform pointer size.
+            // The target is null because Initialize is static; new IntPtr(funcPtrs) holds the
+            // Int64 address at the platform pointer size.
             methodInfo.Invoke (null, new object[] { new IntPtr (funcPtrs) });
         }
 
@@ -79,7 +79,7 @@ namespace WinRTBridge
         /// Builds 25 delegates and stores their native function pointers at the address table. That
         /// memory must have room for 25 pointer-sized slots, filled in the order written below.
         /// </summary>
-        public void InitializeFunctionTable(int table)
+        public void InitializeFunctionTable(long table)
         {
             Type methodUtilityType = AssemblyProvider.UnityEngineAssembly.GetType("UnityEngine.Internal.$MethodUtility", true);
             // Shared parameter list for the six typed InvokeMethod variants. It matches
@@ -239,9 +239,9 @@ namespace WinRTBridge
             fillIListWithObjectsDelegate = new FillIListWithObjectsDelegate(ArrayTools.FillIListWithObjects);
             isDebuggerAttachedDelegate = new IsDebuggerAttachedDelegate (UtilsBridge.IsDebuggerAttached);
 
-            // Whatever reads the table depends on this fixed order. With 4-byte pointers, slot 0
-            // at offset 0 is getUnityTypeDelegate, slot 3 at offset 12 is invokeMethodDelegate,
-            // and slot 24 at offset 96 is isDebuggerAttachedDelegate, 100 bytes in all. Inserting
+            // Whatever reads the table depends on this fixed order. With 8-byte pointers, slot 0
+            // at offset 0 is getUnityTypeDelegate, slot 3 at offset 24 is invokeMethodDelegate,
+            // and slot 24 at offset 192 is isDebuggerAttachedDelegate, 200 bytes in all. Inserting
             // or reordering a line shifts every later slot.
             IntPtr* funcPtr = (IntPtr*)table;
             *funcPtr++ = Marshal.GetFunctionPointerForDelegate(getUnityTypeDelegate);

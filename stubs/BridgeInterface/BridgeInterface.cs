@@ -35,12 +35,12 @@ namespace BridgeInterface
 
     public interface IMarshalling
     {
-        void MarshalNativePtrIntoFirstField(object instance, int ptr);
-        int MarshalFirstFieldIntoNativePtr(object instance);
-        void MarshalNativePtrIntoFirstFieldGC(long instance, int ptr);
-        int MarshalFirstFieldIntoNativePtrGC(long instance);
-        int GetMarshalFirstFieldIntoNativePtrDelegatePtr();
-        int GetMarshalNativePtrIntoFirstFieldDelegatePtr();
+        void MarshalNativePtrIntoFirstField(object instance, long ptr);
+        long MarshalFirstFieldIntoNativePtr(object instance);
+        void MarshalNativePtrIntoFirstFieldGC(long instance, long ptr);
+        long MarshalFirstFieldIntoNativePtrGC(long instance);
+        long GetMarshalFirstFieldIntoNativePtrDelegatePtr();
+        long GetMarshalNativePtrIntoFirstFieldDelegatePtr();
         void SetupMarshalCallbacks(
             MarshallNativeMonoAnimationEvent1 marshalSetMonoAnimationEvent1,
             MarshallNativeMonoAnimationEvent2 marshalSetMonoAnimationEvent2,
@@ -55,9 +55,9 @@ namespace BridgeInterface
             MarshalSetScriptingCharacterInfo marshalSetCharacterInfo,
             MarshalSetMonoAnimatorControllerParameter marshalSetMonoAnimatorControllerParameter,
             MarshalCloudServiceConfig marshalCloudServiceConfig);
-        int MarshalGetAssetBundleCreateRequestPtr(long so);
-        int MarshallGetManagedCoroutinePtr(long so);
-        int MarshallGetManagedWWWPtr(long so);
+        long MarshalGetAssetBundleCreateRequestPtr(long so);
+        long MarshallGetManagedCoroutinePtr(long so);
+        long MarshallGetManagedWWWPtr(long so);
         float MarshallGetManagedWaitForSecondsWait(long so);
         void MarshalManagedMonoAnimationEvent(long so, long target);
         void MarshallManagedScriptingLOD(long so, long target);
@@ -71,13 +71,13 @@ namespace BridgeInterface
         void MarshallManagedAnimatorControllerParameter(long so, long target);
         void MarshallManagedCloudServiceConfig(long so, long target);
         long MarshallNativeMonoAnimationEventTo(float time, string functionName, string stringParameter, long objectReferenceParameter, float floatParameter, int intParameter, int messageOptions, int source, long stateSender, long animatorStateInfoPtr, long animatorClipInfoPtr);
-        void MarshallNativeAssetBundleRequestTo(int ptr, long assetBundle, object path, int typeId, long dest);
+        void MarshallNativeAssetBundleRequestTo(long ptr, long assetBundle, object path, int typeId, long dest);
         long MarshallNativeLODTo(float screenRelativeTransitionHeight, float fadeTransitionWidth, long renderers);
-        void MarshallNativeResourceRequestTo(int ptr, object path, int typeId, long dest);
-        void MarshallNativeNavMashPathTo(int ptr, long corners, long dest);
-        void MarshallNativeVoidPtrTo(int ptr, long dest);
+        void MarshallNativeResourceRequestTo(long ptr, object path, int typeId, long dest);
+        void MarshallNativeNavMashPathTo(long ptr, long corners, long dest);
+        void MarshallNativeVoidPtrTo(long ptr, long dest);
         void MarshallNativeControllerColliderHitTo(long controller, long collider, float px, float py, float pz, float nx, float ny, float nz, float mdx, float mdy, float mdz, float motionLength, int push, long dest);
-        void MarshallNativeAsyncOperationPtrTo(int ptr, long dest);
+        void MarshallNativeAsyncOperationPtrTo(long ptr, long dest);
         void MarshallNativeMonoTreePrototypeTo(long prefab, float bendFactor, long dest);
         long MarshallNativeMonoWebCamDeviceTo(object name, int flags);
         void MarshallNativeMonoCollisionTo(float rvx, float rvy, float rvz, long rigidbody, long collder, long contacts, long dest);
@@ -113,7 +113,7 @@ namespace BridgeInterface
         void FreeHandles();
         int AllocatedObjectCount { get; }
         void ValidateBlocks();
-        void ValidateObject(long handleId, int blockId, int handleIdInBlock, int referenceCount, int ptrToReferences);
+        void ValidateObject(long handleId, int blockId, int handleIdInBlock, int referenceCount, long ptrToReferences);
         void FreeAllBlocks(bool checkForLeaks);
     }
 
@@ -137,7 +137,7 @@ namespace BridgeInterface
 
     public interface IUtils
     {
-        int LoadAssemblies(string assemblies);
+        long LoadAssemblies(string assemblies);
         string LoadAssembliesError { get; }
         void SetupDelegates();
         bool IsPlatformInvokeSupported();
@@ -198,8 +198,8 @@ namespace BridgeInterface
 
     public interface IMethodTools
     {
-        void InitializeFuncPtrs(int funcPtrs);
-        void InitializeFunctionTable(int table);
+        void InitializeFuncPtrs(long funcPtrs);
+        void InitializeFunctionTable(long table);
     }
 
     public interface IWP8Keyboard
@@ -284,14 +284,14 @@ namespace BridgeInterface
     public delegate void ScriptingGUIContentToTempNativeDelegate(string text, string tooltip, object image);
     public delegate void ScriptingGUIContentToTempNativeDelegateGC(string text, string tooltip, long image);
 
-    public delegate void SerializationReader_Read(int ptr, int size, bool align);
-    public delegate int SerializationReader_ReadPPtr();
-    public delegate void SerializationReader_ReadStruct(int ptr);
-    public delegate int SerializationReader_ReadAnimationCurve();
-    public delegate void SerializationWriter_Write(int ptr, int size, bool align);
+    public delegate void SerializationReader_Read(long ptr, int size, bool align);
+    public delegate long SerializationReader_ReadPPtr();
+    public delegate void SerializationReader_ReadStruct(long ptr);
+    public delegate long SerializationReader_ReadAnimationCurve();
+    public delegate void SerializationWriter_Write(long ptr, int size, bool align);
     public delegate void SerializationWriter_WritePPtr(int instanceID);
-    public delegate void SerializationWriter_WriteStruct(int ptr);
-    public delegate void SerializationWriter_WriteAnimationCurve(int ptr);
+    public delegate void SerializationWriter_WriteStruct(long ptr);
+    public delegate void SerializationWriter_WriteAnimationCurve(long ptr);
     public delegate long SerializationRemapper_GetScriptingWrapper(int instanceID);
 
     public delegate void MarshallNativeMonoAnimationEvent1(long target, float time, string functionName, string stringParameter,

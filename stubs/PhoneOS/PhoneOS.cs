@@ -2,8 +2,9 @@
  * Plain stand-in for the phone OS and its UI framework, as far as the bridge touches them: the
  * device information and idle-detection services, the application settings store, the UI dispatcher
  * (which runs posted work at once, as there is no UI thread here), message boxes (answered with
- * their default button), the text controls behind the soft keyboard, and the geolocator (which has
- * no position to give). The Windows.Foundation types come from the Uno.Foundation package.
+ * their default button), the text controls behind the soft keyboard, and the geolocator (whose
+ * request completes at once with an empty position). The Windows.Foundation types come from the
+ * Uno.Foundation package.
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +21,39 @@ namespace Windows.Devices.Geolocation
 
         public Windows.Foundation.IAsyncOperation<Geoposition> GetGeopositionAsync()
         {
-            throw new InvalidOperationException("No location device on this machine.");
+            return new CompletedGeopositionOperation();
+        }
+    }
+
+    // A request that has already completed: a handler is called as soon as it is set.
+    sealed class CompletedGeopositionOperation : Windows.Foundation.IAsyncOperation<Geoposition>
+    {
+        private Windows.Foundation.AsyncOperationCompletedHandler<Geoposition> completed;
+        public uint Id { get { return 1; } }
+        public Windows.Foundation.AsyncStatus Status { get { return Windows.Foundation.AsyncStatus.Completed; } }
+        public Exception ErrorCode { get { return null; } }
+
+        public Windows.Foundation.AsyncOperationCompletedHandler<Geoposition> Completed
+        {
+            get { return completed; }
+            set
+            {
+                completed = value;
+                value(this, Status);
+            }
+        }
+
+        public Geoposition GetResults()
+        {
+            return new Geoposition();
+        }
+
+        public void Cancel()
+        {
+        }
+
+        public void Close()
+        {
         }
     }
 }
@@ -69,7 +102,7 @@ namespace System.IO.IsolatedStorage
         public bool TryGetValue<T>(string key, out T value)
         {
             object o;
-            bool found = TryGetValue(key, out o);
+            bool found = base.TryGetValue(key, out o);
             value = found ? (T)o : default(T);
             return found;
         }
@@ -125,7 +158,7 @@ namespace System.Windows
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
             Console.WriteLine(caption + ": " + messageBoxText);
-            return button == MessageBoxButton.OK ? MessageBoxResult.OK : MessageBoxResult.Cancel;
+            return MessageBoxResult.OK;
         }
     }
 
