@@ -10,6 +10,7 @@ namespace Tests {
     // The bridge's services are static, so these tests share one bridge and run one after another.
     public unsafe class WinRTBridgeTests {
         public class Player : UnityEngine.MonoBehaviour { }
+        public enum Size : byte { Small, Large }
         public class Level : UnityEngine.MonoBehaviour { public int score; public float speed; public string title; public bool open; public List<int> waves; public Player boss; }
 
         static readonly IBridge bridge = WinRTBridge.WinRTBridge.GetInstance();
@@ -94,6 +95,9 @@ namespace Tests {
             long array = Handle(pinned);
             Assert.Equal("a", bridge.ArrayTools.GetArrayStringValue(array, 0));
             Assert.Equal(2, Resolve(bridge.ArrayTools.GetArrayValue(array, 1)));
+
+            long sizes = bridge.ObjectInstantiation.CreateArray(((delegate* unmanaged<long, int>)table[19])(Handle(Size.Large)), 2);
+            Assert.Equal(2, bridge.ArrayTools.GetArrayLength(sizes));
         }
 
         [Fact]
@@ -121,6 +125,9 @@ namespace Tests {
 
             long array = bridge.ObjectInstantiation.CreateArray2D(intTypeId, 2, 3);
             Assert.Equal(6, bridge.ArrayTools.GetArrayLength(array));
+            bridge.ArrayTools.SetArrayValue(array, 4, Handle(7));
+            Assert.Equal(7, Resolve(bridge.ArrayTools.GetArrayValue(array, 4)));
+            Assert.Equal(7, ((int[,])bridge.ArrayTools.GetArrayObject(array))[1, 1]);
             Assert.Equal(-1, bridge.TypeInformation.CastObjectToArray(-1));
         }
 

@@ -28,7 +28,7 @@ namespace WinRTBridge
 			{
 				// If it's an enum array, create a copy which is a simple array with the integer values of the enum
 				if (originalArray.GetType().GetElementType().GetTypeInfo().IsEnum)
-					array = originalArray.Cast<int>().ToArray();
+					array = originalArray.Cast<object>().Select(value => Convert.ToInt32(value)).ToArray();
 				
 				if (IsBlittable(array))
 					handle = GCHandle.Alloc(array, GCHandleType.Pinned);
@@ -46,9 +46,9 @@ namespace WinRTBridge
 		// Non blittable types are any class or interface type, any bool types. Classes shouldn't appear, but structs can contain blittable things still.
 		internal static bool IsBlittable(Array array)
 		{
-			// Only the element type and its directly declared fields are checked, and each verdict
-			// is cached per type in a static dictionary; for example, a struct with a float field
-			// and a bool field is judged non-blittable, so arrays of it are never pinned.
+			// Only the element type and its directly declared instance fields are checked, and each
+			// verdict is cached per type in a static dictionary; for example, a struct with a float
+			// field and a bool field is judged non-blittable, so arrays of it are never pinned.
 			var elementType = array.GetType().GetElementType();
 			bool cached;
 			if (m_CachedBlittableTypes.TryGetValue(elementType, out cached))
@@ -61,7 +61,7 @@ namespace WinRTBridge
 			{
 				foreach (var field in elementType.GetTypeInfo().DeclaredFields)
 				{
-					if (field.FieldType.GetTypeInfo().IsClass || field.FieldType == typeof(bool))
+					if (!field.IsStatic && (field.FieldType.GetTypeInfo().IsClass || field.FieldType == typeof(bool)))
 					{
 						blittable = false;
 						break;
@@ -92,12 +92,26 @@ namespace WinRTBridge
 
 		public void SetValue(int index, BaseType value)
 		{
-			originalArray.SetValue(value, index);
+			originalArray.SetValue(value, Indices(index));
 		}
 
 		public BaseType GetValue(int index)
 		{
-			return originalArray.GetValue(index);
+			return originalArray.GetValue(Indices(index));
+		}
+
+		// A two- or three-dimensional array is indexed by element count in row-major order, so in a
+		// 2 by 3 array index 4 is element [1, 1].
+		private int[] Indices(int index)
+		{
+			var indices = new int[originalArray.Rank];
+			for (int dimension = originalArray.Rank - 1; dimension > 0; dimension--)
+			{
+				indices[dimension] = index % originalArray.GetLength(dimension);
+				index /= originalArray.GetLength(dimension);
+			}
+			indices[0] = index;
+			return indices;
 		}
 
 		public int Length 
