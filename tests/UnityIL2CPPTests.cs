@@ -24,6 +24,9 @@ public class Il2CppSampleBox<T>
 [StructLayout(LayoutKind.Sequential)]
 public struct Il2CppSamplePoint { public int X; public int Y; }
 
+[StructLayout(LayoutKind.Explicit)]
+public struct Il2CppSampleUnion { [FieldOffset(0)] public int Whole; [FieldOffset(0)] public float Real; }
+
 public class UnityIL2CPPTests
 {
     static readonly Lazy<string> Output = new Lazy<string>(() =>
@@ -99,6 +102,7 @@ public class UnityIL2CPPTests
         var point = module.GetType("Il2CppSamplePoint");
         Assert.True(MarshalingUtils.IsBlittable(point));
         Assert.True(MarshalingUtils.IsPinnable(new ArrayType(point)));
+        Assert.True(MarshalingUtils.IsBlittable(module.GetType("Il2CppSampleUnion")));
         Assert.False(MarshalingUtils.IsBlittable(module.TypeSystem.String));
         Assert.True(MarshalingUtils.IsPinnable(module.TypeSystem.String));
         Assert.False(MarshalingUtils.IsBlittable(module.TypeSystem.Boolean));

@@ -39,9 +39,9 @@ namespace Unity.IL2CPP.Marshaling
 			if (genericInstance != null)
 			{
 				var resolvedType = genericInstance.Resolve();
-				// Only sequential layout passes, so a struct without it fails before any field is
-				// examined.
-				if (!resolvedType.IsSequentialLayout)
+				// Only sequential or explicit layout passes, so an auto-layout struct fails before any
+				// field is examined.
+				if (!resolvedType.IsSequentialLayout && !resolvedType.IsExplicitLayout)
 					return false;
 				if (!AreFieldsBlittable(genericInstance))
 					return false;
@@ -54,7 +54,7 @@ namespace Unity.IL2CPP.Marshaling
 				return false;
 
 			var typeDef = type.Resolve();
-			if (!typeDef.IsSequentialLayout)
+			if (!typeDef.IsSequentialLayout && !typeDef.IsExplicitLayout)
 				return false;
 			if (!AreFieldsBlittable(typeDef))
 				return false;
