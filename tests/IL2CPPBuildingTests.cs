@@ -77,6 +77,24 @@ public class IL2CPPBuildingTests
         Assert.Throws<NotSupportedException>(() => new GccIL2CPPOutputBuilder(new EmscriptenJavaScript()));
     }
 
+    class ClangTools : ClangIL2CPPOutputBuilder
+    {
+        public string Compiler(string sourceFile) { return CompilerExecutableFor(new NPath(sourceFile)).ToString(); }
+    }
+
+    class MsvcLinker : MsvcDesktopIL2CPPOutputBuilder
+    {
+        public string[] Arguments() { return GetLinkerArgs().ToArray(); }
+    }
+
+    [Fact]
+    public void ToolPathsNameTheToolAndLibraryPathsAreQuoted()
+    {
+        Assert.EndsWith("/usr/bin/clang", new ClangTools().Compiler("a.c"));
+        Assert.EndsWith("/usr/bin/clang++", new ClangTools().Compiler("b.cpp"));
+        Assert.Contains("/LIBPATH:\"C:\\Program Files (x86)\\Microsoft SDKs\\Windows\\v7.0A\\Lib\\x64\"", new MsvcLinker().Arguments());
+    }
+
     [Fact]
     public void ParallelForKeepsResultsInInputOrder()
     {

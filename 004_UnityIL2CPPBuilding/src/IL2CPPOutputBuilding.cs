@@ -76,7 +76,7 @@ namespace Unity.IL2CPP.Building
             if (UnitySourceCode.Available)
                 return UnitySourceCode.Paths.UnityRoot.Combine("External/MacBuildEnvironment/builds", path);
 
-            return new NPath("/Applications/Xcode.app/Contents/Developer/Platforms/MacOSX.platform/Developer/SDKs");
+            return new NPath("/Applications/Xcode.app/Contents/Developer/Toolchains/XcodeDefault.xctoolchain").Combine(path);
         }
 
         /// <summary>

@@ -18,6 +18,7 @@ namespace Unity.IL2CPP.Building
     public abstract class MsvcIL2CPPOutputBuilder : IL2CPPOutputBuilder
     {
         protected readonly NPath _visualStudioDirectory;
+        private string _argumentResponseFile;
 
         public MsvcIL2CPPOutputBuilder(IArchitecture architecture)
             : base(architecture)
@@ -69,8 +70,8 @@ namespace Unity.IL2CPP.Building
 
             // The object files go into a temporary response file passed as @path, so the command
             // length stays the same however many objects are linked; this argument comes after
-            // every flag from GetLinkerArgs.
-            var argumentResponseFile = Path.GetTempFileName();
+            // every flag from GetLinkerArgs. PostprocessObjectFiles deletes it once the link has run.
+            var argumentResponseFile = _argumentResponseFile = Path.GetTempFileName();
 
             arguments.Add("@" + argumentResponseFile.InQuotes());
 
@@ -82,6 +83,19 @@ namespace Unity.IL2CPP.Building
                 Executable = MSVCTool("link.exe").ToString(),
                 EnvVars = EnvVars()
             };
+        }
+
+        protected override void PostprocessObjectFiles(IEnumerable<NPath> objectFiles)
+        {
+            try
+            {
+                base.PostprocessObjectFiles(objectFiles);
+            }
+            finally
+            {
+                if (_argumentResponseFile != null)
+                    File.Delete(_argumentResponseFile);
+            }
         }
 
         protected override NPath CompilerExecutableFor(NPath sourceFile)
@@ -151,7 +165,7 @@ namespace Unity.IL2CPP.Building
             yield return "/OUT:" + _outFile.InQuotes();
 
             foreach (var libraryPath in LibraryPaths())
-                yield return "/LIBPATH:" + libraryPath;
+                yield return "/LIBPATH:" + libraryPath.InQuotes();
         }
 
         protected override IEnumerable<string> Defines(NPath sourceFile)
@@ -193,7 +207,7 @@ namespace Unity.IL2CPP.Building
 
             // Reads the Windows 10 SDK entry from the 32-bit registry view; off Windows the
             // constructor has already returned.
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Microsoft SDKs\Windows\v10.0");
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Microsoft SDKs\Windows\v10.0");
             if (key != null)
             {
                 var windowsKitsDirectory = (string)key.GetValue("InstallationFolder");
