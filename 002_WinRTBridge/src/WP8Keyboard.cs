@@ -134,6 +134,12 @@ namespace WinRTBridge
             {
                 lock (mutex)
                 {
+                    // A Hide before this runs cancels the creation.
+                    if (active == false)
+                    {
+                        creatingInputBox = false;
+                        return;
+                    }
                     // PasswordBoxWrapper ignores type, autocorrection and multiline.
                     if (secure)
                     {
@@ -199,13 +205,19 @@ namespace WinRTBridge
         }
 
         /// <summary>
-        /// Any loss of focus counts as finished input: IsActive turns false, IsDone turns true, and
-        /// the box is detached from the grid.
+        /// Loss of focus by the current box counts as finished input: IsActive turns false, IsDone
+        /// turns true, and the box is detached from the grid.
         /// </summary>
         private void Control_LostFocus(object sender, RoutedEventArgs e)
         {
             lock (mutex)
             {
+                // A box replaced by a later Show only leaves the grid; the newer box keeps the input.
+                if (inputBox != null && inputBox.Control != sender)
+                {
+                    control.Children.Remove((Control)sender);
+                    return;
+                }
                 active = false;
                 if (done == false)
                 {
