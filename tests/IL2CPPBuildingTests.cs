@@ -30,7 +30,7 @@ public class IL2CPPBuildingTests
     [Fact]
     public void NativeBuildLinksAndRunsThenReusesCachedObjects()
     {
-        var sources = new NPath(Path.Combine(Root, "004_UnityIL2CPPBuilding", "example"));
+        var sources = new NPath(Path.Combine(Root, "Unity.IL2CPP.Building", "example"));
         var program = Path.Combine(Path.GetTempPath(), "il2cpp-test-" + Guid.NewGuid().ToString("N"));
         var log = new StringWriter();
         var stdout = Console.Out;
