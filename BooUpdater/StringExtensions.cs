@@ -10,7 +10,7 @@ using Boo.Lang.Compiler.Steps;
 using Boo.Lang.Compiler.IO;
 
 namespace BooUpdater {
-    internal static class StringExensions {
+    internal static class StringExtensions {
         public static string NormalizeInnerClassName(this string name) {
             // Replaces every plus, so "A+B+C" becomes "A.B.C"; a null name throws
             // NullReferenceException.
