@@ -27,7 +27,7 @@ namespace Unity.IL2CPP.Metadata.NestedTypes
         {
             get
             {
-                return GetNestedTypes().Count<TypeReference>() > 0;
+                return GetNestedTypes().Count() > 0;
             }
         }
 
