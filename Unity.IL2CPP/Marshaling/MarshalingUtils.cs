@@ -78,10 +78,10 @@ namespace Unity.IL2CPP.Marshaling
 				if (field.IsStatic)
 					continue;
 				var fieldType = field.FieldType;
-				var eleType = fieldType as GenericParameter;
-				if (eleType != null)
+				var genericParameter = fieldType as GenericParameter;
+				if (genericParameter != null)
 				{
-					var owner = eleType.Owner;
+					var owner = genericParameter.Owner;
 
 					// If the generic parameter is owned by a method or if it is owned by a different type
 					// then we are looking at an invalid type reference. (We don't support partial instantiation.)
@@ -89,7 +89,7 @@ namespace Unity.IL2CPP.Marshaling
 						throw new NotSupportedException(string.Format("Unknown owner of field type: {0}::{1}", typeDef.FullName, field.Name));
 
 					// The type is generic so it's not blittable if the generic type argument is not blittable
-					fieldType = genericInstance.GenericArguments[eleType.Position];
+					fieldType = genericInstance.GenericArguments[genericParameter.Position];
 				}
 				if (!IsBlittable(fieldType))
 					return false;

@@ -52,7 +52,7 @@ namespace Unity.IL2CPP.Metadata
 		{
 			// Which of these casts is read depends on the info type: the type-based cases use the
 			// inflated type data, and the method case uses the method data.
-			var arrayData = data as RuntimeGenericInflatedTypeData;
+			var typeData = data as RuntimeGenericInflatedTypeData;
 			var methodData = data as RuntimeGenericMethodData;
 
 			if(format == TypeInfoWriter.RGCTXFormat.Pointers)
@@ -63,15 +63,15 @@ namespace Unity.IL2CPP.Metadata
 					// type written in the trailing comment.
 					case RuntimeGenericContextInfo.Class:
 					case RuntimeGenericContextInfo.Static:
-						writer.WriteExternForIl2CppType(arrayData.Data);
-						return "{ " + "IL2CPP_RGCTX_DATA_CLASS" + ", " + MetadataWriter.TypeRepositoryTypeFor(arrayData.Data) + " }";
+						writer.WriteExternForIl2CppType(typeData.Data);
+						return "{ " + "IL2CPP_RGCTX_DATA_CLASS" + ", " + MetadataWriter.TypeRepositoryTypeFor(typeData.Data) + " }";
 					case RuntimeGenericContextInfo.Type:
-						writer.WriteExternForIl2CppType(arrayData.Data);
-						return "{ " + "IL2CPP_RGCTX_DATA_TYPE" + ", " + MetadataWriter.TypeRepositoryTypeFor(arrayData.Data) + " }";
+						writer.WriteExternForIl2CppType(typeData.Data);
+						return "{ " + "IL2CPP_RGCTX_DATA_TYPE" + ", " + MetadataWriter.TypeRepositoryTypeFor(typeData.Data) + " }";
 					case RuntimeGenericContextInfo.Array:
 						// An array entry refers to the array type whose element is the stored
 						// type, not to the stored type itself.
-						var array = new Mono.Cecil.ArrayType(arrayData.Data);
+						var array = new Mono.Cecil.ArrayType(typeData.Data);
 						writer.WriteExternForIl2CppType(array);
 						return "{ " + "IL2CPP_RGCTX_DATA_CLASS" + ", " + MetadataWriter.TypeRepositoryTypeFor(array) + " }";
 					case RuntimeGenericContextInfo.Method:
@@ -90,13 +90,13 @@ namespace Unity.IL2CPP.Metadata
 				{
 					case RuntimeGenericContextInfo.Class:
 					case RuntimeGenericContextInfo.Static:
-						writer.WriteLine("extern TypeInfo {0};", Naming.ForTypeInfo(arrayData.Data));
-						return Naming.AddressOf(Naming.ForTypeInfo(arrayData.Data));
+						writer.WriteLine("extern TypeInfo {0};", Naming.ForTypeInfo(typeData.Data));
+						return Naming.AddressOf(Naming.ForTypeInfo(typeData.Data));
 					case RuntimeGenericContextInfo.Type:
-						writer.WriteExternForIl2CppType(arrayData.Data);
-						return MetadataWriter.TypeRepositoryTypeFor(arrayData.Data);
+						writer.WriteExternForIl2CppType(typeData.Data);
+						return MetadataWriter.TypeRepositoryTypeFor(typeData.Data);
 					case RuntimeGenericContextInfo.Array:
-						var array = new Mono.Cecil.ArrayType(arrayData.Data);
+						var array = new Mono.Cecil.ArrayType(typeData.Data);
 						writer.WriteLine("extern TypeInfo {0};", Naming.ForTypeInfo(array));
 						return Naming.AddressOf(Naming.ForTypeInfo(array));
 					case RuntimeGenericContextInfo.Method:
