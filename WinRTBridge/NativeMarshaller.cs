@@ -142,9 +142,9 @@ namespace WinRTBridge
                 _intPtrMarshallers[instance.GetType()]
                     .SetIntPtr(instance, new IntPtr(ptr));
             }
-            catch (Exception value)
+            catch (Exception ex)
             {
-                ExceptionBridge.HandleException(value, "MarshalNativePtrIntoFirstField type: " + instance.GetType().FullName);
+                ExceptionBridge.HandleException(ex, "MarshalNativePtrIntoFirstField type: " + instance.GetType().FullName);
             }
         }
 
@@ -159,9 +159,9 @@ namespace WinRTBridge
             {
                 result = _intPtrMarshallers[instance.GetType()].GetIntPtr(instance).ToInt64();
             }
-            catch (Exception value)
+            catch (Exception ex)
             {
-                ExceptionBridge.HandleException(value, "MarshalFirstFieldIntoNativePtr type: " + instance.GetType().FullName);
+                ExceptionBridge.HandleException(ex, "MarshalFirstFieldIntoNativePtr type: " + instance.GetType().FullName);
                 result = 0;
             }
             return result;
@@ -194,12 +194,11 @@ namespace WinRTBridge
                 // that owns the pointer is the one kept alive.
                 _marshalFirstFieldIntoNativePtrDelegate =
                     MarshalFirstFieldIntoNativePtrGC;
-                IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate<MarshalFirstFieldIntoNativePtrDelegate>(_marshalFirstFieldIntoNativePtrDelegate);
-                result = functionPointerForDelegate.ToInt64();
+                result = Marshal.GetFunctionPointerForDelegate<MarshalFirstFieldIntoNativePtrDelegate>(_marshalFirstFieldIntoNativePtrDelegate).ToInt64();
             }
-            catch (Exception value)
+            catch (Exception ex)
             {
-                ExceptionBridge.HandleException(value);
+                ExceptionBridge.HandleException(ex);
                 result = 0;
             }
             return result;
@@ -215,12 +214,11 @@ namespace WinRTBridge
             try
             {
                 _marshalNativePtrIntoFirstFieldDelegate = MarshalNativePtrIntoFirstFieldGC;
-                IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate<MarshalNativePtrIntoFirstFieldDelegate>(_marshalNativePtrIntoFirstFieldDelegate);
-                result = functionPointerForDelegate.ToInt64();
+                result = Marshal.GetFunctionPointerForDelegate<MarshalNativePtrIntoFirstFieldDelegate>(_marshalNativePtrIntoFirstFieldDelegate).ToInt64();
             }
-            catch (Exception value)
+            catch (Exception ex)
             {
-                ExceptionBridge.HandleException(value);
+                ExceptionBridge.HandleException(ex);
                 result = 0;
             }
             return result;
@@ -300,10 +298,10 @@ namespace WinRTBridge
         /// </summary>
         public long MarshalGetAssetBundleCreateRequestPtr(long so)
         {
-            AssetBundleCreateRequest val = (AssetBundleCreateRequest)GCHandledObjects.GCHandleToObject(so);
-            if (val != null)
+            AssetBundleCreateRequest request = (AssetBundleCreateRequest)GCHandledObjects.GCHandleToObject(so);
+            if (request != null)
             {
-                return val.m_Ptr.ToInt64();
+                return request.m_Ptr.ToInt64();
             }
             return 0;
         }
@@ -313,10 +311,10 @@ namespace WinRTBridge
         /// </summary>
         public long MarshallGetManagedCoroutinePtr(long so)
         {
-            Coroutine val = (Coroutine)GCHandledObjects.GCHandleToObject(so);
-            if (val != null)
+            Coroutine coroutine = (Coroutine)GCHandledObjects.GCHandleToObject(so);
+            if (coroutine != null)
             {
-                return val.m_Ptr.ToInt64();
+                return coroutine.m_Ptr.ToInt64();
             }
             return 0;
         }
@@ -326,10 +324,10 @@ namespace WinRTBridge
         /// </summary>
         public long MarshallGetManagedWWWPtr(long so)
         {
-            WWW val = (WWW)GCHandledObjects.GCHandleToObject(so);
-            if (val != null)
+            WWW www = (WWW)GCHandledObjects.GCHandleToObject(so);
+            if (www != null)
             {
-                return val.m_Ptr.ToInt64();
+                return www.m_Ptr.ToInt64();
             }
             return 0;
         }
@@ -340,10 +338,10 @@ namespace WinRTBridge
         /// </summary>
         public float MarshallGetManagedWaitForSecondsWait(long so)
         {
-            WaitForSeconds val = (WaitForSeconds)GCHandledObjects.GCHandleToObject(so);
-            if (val != null)
+            WaitForSeconds waitForSeconds = (WaitForSeconds)GCHandledObjects.GCHandleToObject(so);
+            if (waitForSeconds != null)
             {
-                return val.m_Seconds;
+                return waitForSeconds.m_Seconds;
             }
             return 0f;
         }
@@ -393,8 +391,7 @@ namespace WinRTBridge
         public void MarshallManagedMonoNavMeshPath(long so, long target)
         {
             NavMeshPath navMeshPath = (NavMeshPath)GCHandledObjects.GCHandleToObject(so);
-            // This pointer is passed as 64 bits through ToInt64, unlike the int pointers used
-            // elsewhere in this class.
+            // This pointer is passed as 64 bits through ToInt64.
             _marshalSetNavMeshPath(target, navMeshPath.m_Ptr.ToInt64(), GCHandledObjects.ObjectToGCHandle(new ScriptingPinnedArray(navMeshPath.m_corners)));
         }
 
@@ -404,11 +401,11 @@ namespace WinRTBridge
         /// </summary>
         public void MarshallManagedMonoGUIContent(long so, long target)
         {
-            GUIContent gUIContent = (GUIContent)GCHandledObjects.GCHandleToObject(so);
-            if (gUIContent != null)
+            GUIContent guiContent = (GUIContent)GCHandledObjects.GCHandleToObject(so);
+            if (guiContent != null)
             {
-                _marshalSetMonoGUIContent(target, gUIContent.text, gUIContent.tooltip,
-                    GCHandledObjects.ObjectToGCHandle(gUIContent.image));
+                _marshalSetMonoGUIContent(target, guiContent.text, guiContent.tooltip,
+                    GCHandledObjects.ObjectToGCHandle(guiContent.image));
             }
         }
 
@@ -567,11 +564,11 @@ namespace WinRTBridge
         /// </summary>
         public long MarshallNativeLODTo(float screenRelativeTransitionHeight, float fadeTransitionWidth, long renderers)
         {
-            LOD obj;
-            obj.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            obj.fadeTransitionWidth = fadeTransitionWidth;
-            obj.renderers = (Renderer[])GCHandledObjects.GCHandleToPinnedArrayObject(renderers);
-            return GCHandledObjects.ObjectToGCHandle(obj);
+            LOD lod;
+            lod.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+            lod.fadeTransitionWidth = fadeTransitionWidth;
+            lod.renderers = (Renderer[])GCHandledObjects.GCHandleToPinnedArrayObject(renderers);
+            return GCHandledObjects.ObjectToGCHandle(lod);
         }
 
         /// <summary>
@@ -667,10 +664,10 @@ namespace WinRTBridge
         /// </summary>
         public long MarshallNativeMonoWebCamDeviceTo(object name, int flags)
         {
-            WebCamDevice obj;
-            obj.m_Name = (string)name;
-            obj.m_Flags = flags;
-            return GCHandledObjects.ObjectToGCHandle(obj);
+            WebCamDevice device;
+            device.m_Name = (string)name;
+            device.m_Flags = flags;
+            return GCHandledObjects.ObjectToGCHandle(device);
         }
 
         /// <summary>
@@ -782,12 +779,12 @@ namespace WinRTBridge
         public long MarshallNativeContactPoint2DTo(float px, float py, float nx, float ny, long collider,
             long otherCollider)
         {
-            ContactPoint2D obj;
-            obj.m_Point = new Vector2(px, py);
-            obj.m_Normal = new Vector2(nx, ny);
-            obj.m_Collider = (Collider2D)GCHandledObjects.GCHandleToObject(collider);
-            obj.m_OtherCollider = (Collider2D)GCHandledObjects.GCHandleToObject(otherCollider);
-            return GCHandledObjects.ObjectToGCHandle(obj);
+            ContactPoint2D contactPoint;
+            contactPoint.m_Point = new Vector2(px, py);
+            contactPoint.m_Normal = new Vector2(nx, ny);
+            contactPoint.m_Collider = (Collider2D)GCHandledObjects.GCHandleToObject(collider);
+            contactPoint.m_OtherCollider = (Collider2D)GCHandledObjects.GCHandleToObject(otherCollider);
+            return GCHandledObjects.ObjectToGCHandle(contactPoint);
         }
 
         /// <summary>
