@@ -194,9 +194,8 @@ namespace WinRTBridge
         /// </summary>
         public void SetArrayValue(long arrayObject, int index, long value)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            object o = global::WinRTBridge.GCHandledObjects.GCHandleToObject(value);
-            ptr.SetValue(index, o);
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            pinnedArray.SetValue(index, global::WinRTBridge.GCHandledObjects.GCHandleToObject(value));
         }
 
         /// <summary>
@@ -206,9 +205,8 @@ namespace WinRTBridge
         /// </summary>
         public long GetArrayValue(long arrayObject, int index)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            object o = ptr.GetValue(index);
-            return global::WinRTBridge.GCHandledObjects.ObjectToGCHandle(o);
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            return global::WinRTBridge.GCHandledObjects.ObjectToGCHandle(pinnedArray.GetValue(index));
         }
 
         /// <summary>
@@ -216,14 +214,14 @@ namespace WinRTBridge
         /// </summary>
         public void SetArrayStringValue(long arrayObject, int index, object value)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            ptr.SetValue(index, value);
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            pinnedArray.SetValue(index, value);
         }
 
         public object GetArrayStringValue(long arrayObject, int index)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            return ptr.GetValue(index);
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            return pinnedArray.GetValue(index);
         }
 
         /// <summary>
@@ -233,36 +231,35 @@ namespace WinRTBridge
         public void SetArrayTypeValue(long arrayObject, int index, int typeId)
         {
             var type = global::WinRTBridge.BridgeTypeInformation.GetTypeFromTypeId(typeId);
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            ptr.SetValue(index, type);
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            pinnedArray.SetValue(index, type);
         }
 
         public int GetArrayTypeValue(long arrayObject, int index)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            var o = ptr.GetValue(index);
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
             // The element is cast to Type, so an element of any other type throws
             // InvalidCastException.
-            var type = (global::System.Type)o;
+            var type = (global::System.Type)pinnedArray.GetValue(index);
             return global::WinRTBridge.BridgeTypeInformation.GetTypeIdFromType(type);
         }
 
         public int GetArrayLength(long arrayObject)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            return ptr.Length;
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            return pinnedArray.Length;
         }
 
         public object GetArrayObject(long arrayObject)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            return ptr.ArrayObject;
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            return pinnedArray.ArrayObject;
         }
 
         public long GetArrayPointerToElement(long arrayObject)
         {
-            var ptr = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
-            return ptr.Ptr;
+            var pinnedArray = global::WinRTBridge.GCHandledObjects.GCHandleToObject(arrayObject) as ScriptingPinnedArray;
+            return pinnedArray.Ptr;
         }
 
         /// <summary>
@@ -660,8 +657,7 @@ namespace WinRTBridge
         public bool ConvertObjectToBool(global::System.Int64 handleId)
         {
             if (handleId == -1L) return false;
-            var o = GCHandleToObject(handleId);
-            return (global::System.Boolean)o;
+            return (global::System.Boolean)GCHandleToObject(handleId);
         }
         /// <summary>
         /// Packs the block id above the 11 slot bits, the slot index into the low bits, and the
@@ -714,12 +710,12 @@ namespace WinRTBridge
                 }
 
                 // Create a new block because current blocks are full.
-                Block b = new Block();
+                Block block = new Block();
                 // The new block's id is the block count before Add, which is the index the block
                 // gets once it is added.
-                long r = GenerateHandleIdDbg(_blocks.Count, b.AllocateHandle(o, retain), o);
-                _blocks.Add(b);
-                return r;
+                long handleId = GenerateHandleIdDbg(_blocks.Count, block.AllocateHandle(o, retain), o);
+                _blocks.Add(block);
+                return handleId;
             }
         }
 
@@ -730,7 +726,6 @@ namespace WinRTBridge
         public static void FreeGCHandledObject([global::System.Runtime.InteropServices.In] global::System.Int64 handleId)
         {
             if (handleId == -1L) return;
-            int hashcode = (int)(handleId >> 32);
             long handle = handleId & 0xFFFF_FFFF;
             int blockId = (int)(handle >> Block.kMaxHandlesShift);
             int handleIdInBlock = (int)(handle & Block.kHandleMask);
@@ -772,12 +767,12 @@ namespace WinRTBridge
         public static global::System.Object GCHandleToPinnedArrayObject([global::System.Runtime.InteropServices.In] global::System.Int64 handleId)
         {
             if (handleId == -1L) return null;
-            var t = GCHandleToObject(handleId);
+            var o = GCHandleToObject(handleId);
 
-            if (t is ScriptingPinnedArray)
-                return ((ScriptingPinnedArray)t).ArrayObject;
+            if (o is ScriptingPinnedArray)
+                return ((ScriptingPinnedArray)o).ArrayObject;
 
-            return t;
+            return o;
         }
 
         /// <summary>
@@ -855,13 +850,13 @@ namespace WinRTBridge
             {
                 int hashcode = (int)(handleId >> 32);
                 long handle = handleId & 0xFFFF_FFFF;
-                int _blockId = (int)(handle >> Block.kMaxHandlesShift);
-                int _handleIdInBlock = (int)(handle & Block.kHandleMask);
+                int decodedBlockId = (int)(handle >> Block.kMaxHandlesShift);
+                int decodedHandleIdInBlock = (int)(handle & Block.kHandleMask);
 
-                if (_blockId != blockId)
+                if (decodedBlockId != blockId)
                     throw new global::System.Exception("ValidateObject: blockId");
 
-                if (_handleIdInBlock != handleIdInBlock)
+                if (decodedHandleIdInBlock != handleIdInBlock)
                     throw new global::System.Exception("ValidateObject: handleIdInBlock");
 
                 Block block;
@@ -869,8 +864,8 @@ namespace WinRTBridge
                 {
                     block = _blocks[blockId];
                 }
-                int _referenceCount = block.HandlesReferenceCount[handleIdInBlock];
-                if (referenceCount != _referenceCount)
+                int actualReferenceCount = block.HandlesReferenceCount[handleIdInBlock];
+                if (referenceCount != actualReferenceCount)
                     throw new global::System.Exception("ValidateObject: referenceCount");
 
                 if (ptrToReferences != block.PtrToReferences.ToInt64())
