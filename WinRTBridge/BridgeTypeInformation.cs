@@ -61,27 +61,23 @@ namespace WinRTBridge
 
         public long CastObjectToArray(long objectHandle)
         {
-            object tmp = GCHandledObjects.GCHandleToObject(objectHandle);
-            var array = tmp != null ? new ScriptingPinnedArray(tmp) : null;
-            return GCHandledObjects.ObjectToGCHandle(array);
+            object target = GCHandledObjects.GCHandleToObject(objectHandle);
+            var arrayWrapper = target != null ? new ScriptingPinnedArray(target) : null;
+            return GCHandledObjects.ObjectToGCHandle(arrayWrapper);
         }
 
         public static int GetObjectTypeIdFromObjectHandle([In] long objectHandle)
         {
-            object obj = GCHandledObjects.GCHandleToObject(objectHandle);
+            object instance = GCHandledObjects.GCHandleToObject(objectHandle);
 
-            Type type = obj.GetType();
-            int typeId = GetTypeIdFromType(type);
-
-            return typeId;
+            return GetTypeIdFromType(instance.GetType());
         }
 
         public static int GetTypeIdFromSystemTypeObjectHandle([In] long objectHandle)
         {
             var type = (Type)GCHandledObjects.GCHandleToObject(objectHandle);
-            int typeId = GetTypeIdFromType(type);
 
-            return typeId;
+            return GetTypeIdFromType(type);
         }
 
         public static int GetTypeIdFromObject([In] object obj)
@@ -166,14 +162,14 @@ namespace WinRTBridge
                 if (name[name.Length - 1] != '[')
                     name += ',';
 
-                var typeNamespace = arg.Namespace;
+                var argName = arg.Namespace;
 
                 if (!string.IsNullOrEmpty(arg.Namespace))
-                    typeNamespace += '.';
+                    argName += '.';
 
-                typeNamespace += GetTypeName(arg);
+                argName += GetTypeName(arg);
 
-                name += typeNamespace;
+                name += argName;
             }
 
             return name + ']';

@@ -19,8 +19,7 @@ namespace WinRTBridge
 		public Int64 CreateArray(int typeId, int size)
 		{
 			var unityType = BridgeTypeInformation.GetTypeFromTypeId(typeId);
-			var obj = new ScriptingPinnedArray(Array.CreateInstance(unityType, size));
-			return GCHandledObjects.ObjectToGCHandle(obj);
+			return GCHandledObjects.ObjectToGCHandle(new ScriptingPinnedArray(Array.CreateInstance(unityType, size)));
 		}
 
 		public Int64 CreateArray2D(int typeId, int size1, int size2)
@@ -28,15 +27,13 @@ namespace WinRTBridge
 			var unityType = BridgeTypeInformation.GetTypeFromTypeId(typeId);
 			// The element count is the product of the sizes, so 2 by 3 gives six elements; a
 			// negative size makes Array.CreateInstance throw.
-			var obj = new ScriptingPinnedArray(Array.CreateInstance(unityType, size1, size2));
-			return GCHandledObjects.ObjectToGCHandle(obj);
+			return GCHandledObjects.ObjectToGCHandle(new ScriptingPinnedArray(Array.CreateInstance(unityType, size1, size2)));
 		}
 
 		public Int64 CreateArray3D(int typeId, int size1, int size2, int size3)
 		{
 			var unityType = BridgeTypeInformation.GetTypeFromTypeId(typeId);
-			var obj = new ScriptingPinnedArray(Array.CreateInstance(unityType, size1, size2, size3));
-			return GCHandledObjects.ObjectToGCHandle(obj);
+			return GCHandledObjects.ObjectToGCHandle(new ScriptingPinnedArray(Array.CreateInstance(unityType, size1, size2, size3)));
 		}
 
 		public static Int64 CreateObjectFromTypeId([In] int typeId)

@@ -60,7 +60,7 @@ namespace WinRTBridge
 		{
 			// The utility type is looked up by its full name; if it is absent, GetType returns
 			// null and the loop below fails before any slot is written.
-			var MethodUtilityType = AssemblyProvider.UnityEngineAssembly.GetType("UnityEngine.Internal.$MethodUtility");
+			var methodUtilityType = AssemblyProvider.UnityEngineAssembly.GetType("UnityEngine.Internal.$MethodUtility");
 			MethodInfo getUnityType = null;
 			MethodInfo createInstance = null;
 			MethodInfo invokeDefaultConstructor = null;
@@ -82,7 +82,7 @@ namespace WinRTBridge
 
 			// Only methods declared on the type itself are searched, not inherited ones; when two
 			// overloads share a listed name, the one enumerated last is kept.
-			foreach (var method in MethodUtilityType.GetTypeInfo().DeclaredMethods)
+			foreach (var method in methodUtilityType.GetTypeInfo().DeclaredMethods)
 			{
 				// Names starting with '$' are skipped before matching; any other unlisted name
 				// falls to the default case and is ignored.
