@@ -1,6 +1,6 @@
 /*
- * Reads and writes an AnimationState's native pointer through its TrackedReference base, where the
- * m_Ptr field is reached; other types fail the cast.
+ * Reads and writes an AnimationState's native pointer, the m_Ptr field it inherits from
+ * TrackedReference; other types fail the cast.
  */
 using System;
 using UnityEngine;
@@ -11,12 +11,12 @@ namespace WinRTBridge
     {
         public void SetIntPtr(object o, IntPtr ptr)
         {
-            ((TrackedReference)(AnimationState)o).m_Ptr = ptr;
+            ((AnimationState)o).m_Ptr = ptr;
         }
 
         public IntPtr GetIntPtr(object o)
         {
-            return ((TrackedReference)(AnimationState)o).m_Ptr;
+            return ((AnimationState)o).m_Ptr;
         }
     }
 }

@@ -132,15 +132,15 @@ namespace WinRTBridge
             {
                 var remapper = global::UnityEngine.Serialization.PPtrRemapper.Instance;
                 // With no remapper instance the flag reads as false; otherwise it comes from the
-                // weaver remapper reached through the cast via object.
-                return (remapper != null) ? ((SerializationWeaverRemapper)(object)remapper).canExecuteSerializationCallbacks : false;
+                // weaver remapper the instance is cast to.
+                return (remapper != null) ? ((SerializationWeaverRemapper)remapper).canExecuteSerializationCallbacks : false;
             }
             set
             {
                 var remapper = global::UnityEngine.Serialization.PPtrRemapper.Instance;
                 // With no remapper instance the assigned value is dropped.
                 if (remapper != null)
-                    ((SerializationWeaverRemapper)(object)remapper).canExecuteSerializationCallbacks = value;
+                    ((SerializationWeaverRemapper)remapper).canExecuteSerializationCallbacks = value;
             }
         }
     }
