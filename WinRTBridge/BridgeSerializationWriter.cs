@@ -78,15 +78,16 @@ namespace WinRTBridge
             }
             else
             {
-                var cstr = System.Text.Encoding.UTF8.GetBytes(value);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(value);
 
                 // The length prefix uses Int32's alignment flag and the UTF-8 bytes use String's
                 // flag; for example "abc" writes 3 and then 3 bytes, while a null string writes
                 // only the zero prefix.
-                WriteInt32(cstr.Length);
+                WriteInt32(bytes.Length);
 
-                var handle = GCHandle.Alloc(cstr, GCHandleType.Pinned);
-                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt64(), cstr.Length, Serialization.ShouldAlign(typeof(String)));
+                var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt64(), bytes.Length, Serialization.ShouldAlign(typeof(String)));
+
                 handle.Free();
             }
         }

@@ -50,35 +50,35 @@ namespace WinRTBridge
             byte value;
             // Addresses are passed as long, so the native side receives 64-bit pointers; a stack
             // local needs no pinning.
-            _serializationReader_Read((long)&value, 1, Serialization.ShouldAlign(typeof(byte)));
+            _serializationReader_Read((long)&value, sizeof(byte), Serialization.ShouldAlign(typeof(byte)));
             return value;
         }
 
         internal unsafe int ReadInt32()
         {
             int value;
-            _serializationReader_Read((long)&value, 4, Serialization.ShouldAlign(typeof(int)));
+            _serializationReader_Read((long)&value, sizeof(int), Serialization.ShouldAlign(typeof(int)));
             return value;
         }
 
         internal unsafe uint ReadUInt32()
         {
-            uint value ;
-            _serializationReader_Read((long)&value, 4, Serialization.ShouldAlign(typeof(uint)));
+            uint value;
+            _serializationReader_Read((long)&value, sizeof(uint), Serialization.ShouldAlign(typeof(uint)));
             return value;
         }
 
         internal unsafe float ReadSingle()
         {
             float value;
-            _serializationReader_Read((long)&value, 4, Serialization.ShouldAlign(typeof(float)));
+            _serializationReader_Read((long)&value, sizeof(float), Serialization.ShouldAlign(typeof(float)));
             return value;
         }
 
         internal unsafe double ReadDouble()
         {
             double value;
-            _serializationReader_Read((long)&value, 8, Serialization.ShouldAlign(typeof(double)));
+            _serializationReader_Read((long)&value, sizeof(double), Serialization.ShouldAlign(typeof(double)));
             return value;
         }
 
@@ -88,21 +88,20 @@ namespace WinRTBridge
             // collector cannot move it during the native write. A count of zero gives an empty
             // string.
             int length = ReadInt32();
-            byte[] sBytes = new byte[length];
-            GCHandle hand = GCHandle.Alloc(sBytes, GCHandleType.Pinned);
-            _serializationReader_Read((long) hand.AddrOfPinnedObject(), (int) length, Serialization.ShouldAlign(typeof(string)));
-            hand.Free();
+            byte[] bytes = new byte[length];
+            GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            _serializationReader_Read((long) handle.AddrOfPinnedObject(), length, Serialization.ShouldAlign(typeof(string)));
+            handle.Free();
             
-            string res = Encoding.UTF8.GetString(sBytes, 0, length);
-            return res;
+            return Encoding.UTF8.GetString(bytes, 0, length);
         }
 
         internal unsafe bool ReadBoolean()
         {
-            byte num;
+            byte value;
             // Any nonzero byte reads as true.
-            _serializationReader_Read((long)&num, 1, Serialization.ShouldAlign(typeof(byte)));
-            return (uint)num > 0U;
+            _serializationReader_Read((long)&value, sizeof(byte), Serialization.ShouldAlign(typeof(byte)));
+            return value != 0;
         }
 
         internal object ReadGenericList(Type type)
@@ -158,33 +157,33 @@ namespace WinRTBridge
         {
             // The native side returns a GC handle, which GCHandledObjects turns back into the
             // managed object.
-            long newIndex = _serializationReaderReadPPtr();
-            return GCHandledObjects.GCHandleToObject(newIndex);
+            long handle = _serializationReaderReadPPtr();
+            return GCHandledObjects.GCHandleToObject(handle);
         }
 
         internal object ReadGUIStyle()
         {
-            GUIStyle s = new GUIStyle();
+            GUIStyle style = new GUIStyle();
             // A managed GUIStyle is created first, and the native side fills the object behind its
             // m_Ptr.
-            _serializationReaderReadGUIStyle(s.m_Ptr.ToInt64());
+            _serializationReaderReadGUIStyle(style.m_Ptr.ToInt64());
 
-            return s;
+            return style;
         }
 
         internal object ReadRectOffset()
         {
-            RectOffset s = new RectOffset();
-            _serializationReaderReadRectOffset(s.m_Ptr.ToInt64());
-            return s;
+            RectOffset offset = new RectOffset();
+            _serializationReaderReadRectOffset(offset.m_Ptr.ToInt64());
+            return offset;
         }
 
         internal object ReadAnimationCurve()
         {
             // Unlike GUIStyle and RectOffset, here the native side creates the curve and returns
             // its pointer for wrapping.
-            AnimationCurve curve = new AnimationCurve(new IntPtr(_serializationReaderReadAnimationCurve()));
-            return curve;
+            return new AnimationCurve(new IntPtr(_serializationReaderReadAnimationCurve()));
+
         }
 
         /// <summary>

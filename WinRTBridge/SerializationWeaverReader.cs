@@ -55,86 +55,86 @@ namespace WinRTBridge
             sbyte value;
             // Each read passes a local's address as a 64-bit long with the exact byte count of the
             // type, for example 2 for char and 8 for long.
-            _serializationReader_Read((long)&value, 1);
+            _serializationReader_Read((long)&value, sizeof(sbyte));
             return value;
         }
 
         public unsafe byte ReadByte()
         {
             byte value;
-            _serializationReader_Read((long)&value, 1);
+            _serializationReader_Read((long)&value, sizeof(byte));
             return value;
         }
 
         public unsafe char ReadChar()
         {
             char value;
-            _serializationReader_Read((long)&value, 2);
+            _serializationReader_Read((long)&value, sizeof(char));
             return value;
         }
 
         public unsafe short ReadInt16()
         {
             short value;
-            _serializationReader_Read((long)&value, 2);
+            _serializationReader_Read((long)&value, sizeof(short));
             return value;
         }
 
         public unsafe ushort ReadUInt16()
         {
             ushort value;
-            _serializationReader_Read((long)&value, 2);
+            _serializationReader_Read((long)&value, sizeof(ushort));
             return value;
         }
 
         public unsafe int ReadInt32()
         {
             int value;
-            _serializationReader_Read((long)&value, 4);
+            _serializationReader_Read((long)&value, sizeof(int));
             return value;
         }
 
         public unsafe uint ReadUInt32()
         {
             uint value;
-            _serializationReader_Read((long)&value, 4);
+            _serializationReader_Read((long)&value, sizeof(uint));
             return value;
         }
 
         public unsafe long ReadInt64()
         {
             long value;
-            _serializationReader_Read((long)&value, 8);
+            _serializationReader_Read((long)&value, sizeof(long));
             return value;
         }
 
         public unsafe ulong ReadUInt64()
         {
             ulong value;
-            _serializationReader_Read((long)&value, 8);
+            _serializationReader_Read((long)&value, sizeof(ulong));
             return value;
         }
 
         public unsafe float ReadSingle()
         {
             float value;
-            _serializationReader_Read((long)&value, 4);
+            _serializationReader_Read((long)&value, sizeof(float));
             return value;
         }
 
         public unsafe double ReadDouble()
         {
             double value;
-            _serializationReader_Read((long)&value, 8);
+            _serializationReader_Read((long)&value, sizeof(double));
             return value;
         }
 
         public unsafe bool ReadBoolean()
         {
-            byte num;
-            _serializationReader_Read((long)&num, 1);
+            byte value;
+            _serializationReader_Read((long)&value, sizeof(byte));
             // Any nonzero byte reads as true.
-            return num > (uint)0;
+            return value != 0;
         }
 
         public string ReadString()
@@ -142,37 +142,36 @@ namespace WinRTBridge
             // Reads an Int32 byte count, then the UTF-8 bytes into a pinned buffer, then calls
             // Align; a count of zero still aligns.
             int length = ReadInt32();
-            byte[] sBytes = new byte[length];
-            GCHandle hand = GCHandle.Alloc(sBytes, GCHandleType.Pinned);
-            _serializationReader_Read((long)hand.AddrOfPinnedObject(), length);
-            hand.Free();
+            byte[] bytes = new byte[length];
+            GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            _serializationReader_Read((long)handle.AddrOfPinnedObject(), length);
+            handle.Free();
 
             _serializationReader_Align();
 
-            string res = Encoding.UTF8.GetString(sBytes, 0, length);
-            return res;
+            return Encoding.UTF8.GetString(bytes, 0, length);
         }
 
         public object ReadUnityEngineObject()
         {
             // The native side returns a handle index, which GCHandledObjects resolves to the
             // managed object.
-            long newIndex = _serializationReaderReadPPtr();
-            return GCHandledObjects.GCHandleToObject(newIndex);
+            long handle = _serializationReaderReadPPtr();
+            return GCHandledObjects.GCHandleToObject(handle);
         }
 
         public object ReadGUIStyle()
         {
-            GUIStyle s = new GUIStyle();
-            _serializationReaderReadGUIStyle(s.m_Ptr.ToInt64());
-            return s;
+            GUIStyle style = new GUIStyle();
+            _serializationReaderReadGUIStyle(style.m_Ptr.ToInt64());
+            return style;
         }
 
         public object ReadRectOffset()
         {
-            RectOffset s = new RectOffset();
-            _serializationReaderReadRectOffset(s.m_Ptr.ToInt64());
-            return s;
+            RectOffset offset = new RectOffset();
+            _serializationReaderReadRectOffset(offset.m_Ptr.ToInt64());
+            return offset;
         }
 
         /// <summary>
@@ -181,16 +180,16 @@ namespace WinRTBridge
         /// </summary>
         public object ReadAnimationCurve()
         {
-            AnimationCurve s = new AnimationCurve();
-            _serializationReaderReadAnimationCurve(s.m_Ptr.ToInt64());
-            return s;
+            AnimationCurve curve = new AnimationCurve();
+            _serializationReaderReadAnimationCurve(curve.m_Ptr.ToInt64());
+            return curve;
         }
 
         public object ReadGradient()
         {
-            var s = new Gradient();
-            _serializationReaderReadGradient(s.m_Ptr.ToInt64());
-            return s;
+            var gradient = new Gradient();
+            _serializationReaderReadGradient(gradient.m_Ptr.ToInt64());
+            return gradient;
         }
 
         public unsafe Matrix4x4 ReadMatrix4x4()
@@ -220,11 +219,12 @@ namespace WinRTBridge
         {
             var length = ReadInt32();
             var bytesArray = new byte[length];
-            GCHandle h = GCHandle.Alloc(bytesArray, GCHandleType.Pinned);
+            GCHandle handle = GCHandle.Alloc(bytesArray, GCHandleType.Pinned);
             {
-                _serializationReader_Read(h.AddrOfPinnedObject().ToInt64(), (int)length);
+                _serializationReader_Read(handle.AddrOfPinnedObject().ToInt64(), length);
             }
-            h.Free();
+            handle.Free();
+
             return bytesArray;
         }
 

@@ -130,15 +130,15 @@ namespace WinRTBridge
             {
                 // The length prefix counts UTF-8 bytes, not characters: "héllo" encodes to 6
                 // bytes, so 6 is written, followed by those 6 bytes.
-                var cstr = System.Text.Encoding.UTF8.GetBytes(value);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(value);
 
-                WriteInt32(cstr.Length);
+                WriteInt32(bytes.Length);
 
                 // Pinning stops the garbage collector from moving the byte array while the
                 // callback reads from its address, and the handle is released straight after the
                 // call.
-                var handle = GCHandle.Alloc(cstr, GCHandleType.Pinned);
-                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt64(), cstr.Length);
+                var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+                _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt64(), bytes.Length);
                 handle.Free();
 
                 _serializationWriter_Align();
@@ -190,16 +190,15 @@ namespace WinRTBridge
             }
             else
             {
-                Int32 i = value.Length;
-
-                WriteInt32(i);
+                WriteInt32(value.Length);
 
                 // fixed pins the array for the duration of the callback; for example {1, 2, 3}
                 // writes Int32 3 and then three bytes, while an empty array writes 0 and then
                 // makes a call with a null address and length 0.
-                fixed (byte* v = value)
+                fixed (byte* bytes = value)
                 {
-                    _serializationWriter_Write((long)v, value.Length);
+                    _serializationWriter_Write((long)bytes, value.Length);
+
                 }
             }
         }
