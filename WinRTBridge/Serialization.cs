@@ -156,9 +156,9 @@ namespace WinRTBridge
         /// index 2 sets it true, so only the last read may align. An empty sequence leaves the flag
         /// unchanged.
         /// </summary>
-        internal static void SetGlobalAlignForArray(int index, int length, Type arrayType)
+        internal static void SetGlobalAlignForArray(int index, int length, Type elementType)
         {
-            globalAlign = (index == length - 1 || arrayType == typeof(string) || arrayType.IsStruct() || arrayType.GetTypeInfo().IsClass);
+            globalAlign = (index == length - 1 || elementType == typeof(string) || elementType.IsStruct() || elementType.GetTypeInfo().IsClass);
         }
 
         /// <summary>
@@ -196,7 +196,8 @@ namespace WinRTBridge
             if (fieldInfo.IsInitOnly)
                 return false;
 
-            if ((!fieldInfo.IsPublic && !hasSerializeFieldAttribute))
+            if (!fieldInfo.IsPublic && !hasSerializeFieldAttribute)
+
                 return false;
 
             if (fieldInfo.Attributes.HasFlag(System.Reflection.FieldAttributes.NotSerialized))
@@ -260,17 +261,17 @@ namespace WinRTBridge
             if (fieldType.IsStruct() && fieldType.Namespace != "UnityEngine")
                 return false;
 
-            var fieldInfo = fieldType.GetTypeInfo();
-            if (fieldInfo.IsInterface)
+            var typeInfo = fieldType.GetTypeInfo();
+            if (typeInfo.IsInterface)
                 return false;
 
             // A class needs the Serializable flag and a namespace not containing "System."; a null
             // namespace counts as empty.
-            bool isSystemSerializable = (fieldInfo.IsSerializable && (fieldType.Namespace ?? "").Contains("System.") == false);
-            if (fieldInfo.IsClass && !isSystemSerializable)
+            bool isSystemSerializable = (typeInfo.IsSerializable && (fieldType.Namespace ?? "").Contains("System.") == false);
+            if (typeInfo.IsClass && !isSystemSerializable)
                 return false;
 
-            if (fieldInfo.IsSubclassOf(typeof(Delegate)))
+            if (typeInfo.IsSubclassOf(typeof(Delegate)))
                 return false;
 
             return true;

@@ -123,14 +123,15 @@ namespace WinRTBridge
         /// Takes the element type, not the array type; like ReadGenericList, it reads an Int32
         /// count and then each element.
         /// </summary>
-        internal object ReadArray(Type type)
+        internal object ReadArray(Type elementType)
         {
             int length = this.ReadInt32();
-            Array instance = Array.CreateInstance(type, length);
+            Array instance = Array.CreateInstance(elementType, length);
             for (int i = 0; i != length; ++i)
             {
-                Serialization.SetGlobalAlignForArray(i, length, type);
-                instance.SetValue(this.ReadValue(type), i);
+                Serialization.SetGlobalAlignForArray(i, length, elementType);
+                instance.SetValue(this.ReadValue(elementType), i);
+
             }
             return instance;
         }

@@ -16,22 +16,22 @@ namespace WinRTBridge
         /// <summary>
         /// Only engine object types are swapped; other types are searched for nested references.
         /// </summary>
-        internal static bool ShouldTypeBeRemmaped(Type type)
+        internal static bool ShouldTypeBeRemapped(Type type)
         {
             return type.IsUnityEngineObject();
         }
 
         internal static bool ShouldFieldBeRemapped(System.Reflection.FieldInfo fieldInfo)
         {
-            return ShouldTypeBeRemmaped(fieldInfo.FieldType);
+            return ShouldTypeBeRemapped(fieldInfo.FieldType);
         }
 
-        internal static void RemapArray(IList list, Type listType, BridgeInterface.SerializationRemapper_GetScriptingWrapper remapper)
+        internal static void RemapArray(IList list, Type elementType, BridgeInterface.SerializationRemapper_GetScriptingWrapper remapper)
         {
             // Uses the declared element type, not each element's runtime type. In the
             // engine-object branch null elements stay as they are, and struct element types are
             // skipped because they are not classes.
-            if (ShouldTypeBeRemmaped(listType))
+            if (ShouldTypeBeRemapped(elementType))
             {
                 for (int i = 0; i != list.Count; ++i)
                 {
@@ -40,11 +40,11 @@ namespace WinRTBridge
                         list[i] = GCHandledObjects.GCHandleToObject(remapper(target.m_InstanceID));
                 }
             }
-            else if (Serialization.ShouldSerializeType(listType) && listType.GetTypeInfo().IsClass)
+            else if (Serialization.ShouldSerializeType(elementType) && elementType.GetTypeInfo().IsClass)
             {
                 for (int i = 0; i != list.Count; ++i)
                 {
-                    RemapFieldsOf(list[i], listType, remapper);
+                    RemapFieldsOf(list[i], elementType, remapper);
                 }
             }
         }
@@ -75,15 +75,16 @@ namespace WinRTBridge
                         {
                             if (field.FieldType.IsArray)
                             {
-                                var goArray = (Array)field.GetValue(target);
-                                if (goArray != null)
-                                    RemapArray(goArray, field.FieldType.GetElementType(), remapper);
+                                var array = (Array)field.GetValue(target);
+                                if (array != null)
+                                    RemapArray(array, field.FieldType.GetElementType(), remapper);
                             }
                             else if (field.FieldType.IsGenericList())
                             {
-                                var goList = (IList)field.GetValue(target);
-                                if (goList != null)
-                                    RemapArray(goList, field.FieldType.GenericTypeArguments[0], remapper);
+                                var list = (IList)field.GetValue(target);
+                                if (list != null)
+                                    RemapArray(list, field.FieldType.GenericTypeArguments[0], remapper);
+
                             }
                             else
                             {
