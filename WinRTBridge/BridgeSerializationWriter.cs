@@ -84,7 +84,6 @@ namespace WinRTBridge
                 // flag; for example "abc" writes 3 and then 3 bytes, while a null string writes
                 // only the zero prefix.
                 WriteInt32(bytes.Length);
-
                 var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                 _serializationWriter_Write(handle.AddrOfPinnedObject().ToInt64(), bytes.Length, Serialization.ShouldAlign(typeof(String)));
 

@@ -197,7 +197,6 @@ namespace WinRTBridge
                 return false;
 
             if (!fieldInfo.IsPublic && !hasSerializeFieldAttribute)
-
                 return false;
 
             if (fieldInfo.Attributes.HasFlag(System.Reflection.FieldAttributes.NotSerialized))

@@ -131,7 +131,6 @@ namespace WinRTBridge
             {
                 Serialization.SetGlobalAlignForArray(i, length, elementType);
                 instance.SetValue(this.ReadValue(elementType), i);
-
             }
             return instance;
         }
@@ -184,7 +183,6 @@ namespace WinRTBridge
             // Unlike GUIStyle and RectOffset, here the native side creates the curve and returns
             // its pointer for wrapping.
             return new AnimationCurve(new IntPtr(_serializationReaderReadAnimationCurve()));
-
         }
 
         /// <summary>

@@ -84,7 +84,6 @@ namespace WinRTBridge
                                 var list = (IList)field.GetValue(target);
                                 if (list != null)
                                     RemapArray(list, field.FieldType.GenericTypeArguments[0], remapper);
-
                             }
                             else
                             {

@@ -224,7 +224,6 @@ namespace WinRTBridge
                 _serializationReader_Read(handle.AddrOfPinnedObject().ToInt64(), length);
             }
             handle.Free();
-
             return bytesArray;
         }
 

@@ -198,7 +198,6 @@ namespace WinRTBridge
                 fixed (byte* bytes = value)
                 {
                     _serializationWriter_Write((long)bytes, value.Length);
-
                 }
             }
         }
