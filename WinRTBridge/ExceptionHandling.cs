@@ -35,29 +35,29 @@ namespace WinRTBridge
         }
         public ExceptionDescription GetExceptionDescription(long handleId)
         {
-            ExceptionDescription eh;
-            object obj = GCHandledObjects.GCHandleToObject(handleId);
+            ExceptionDescription description;
+            object handledObject = GCHandledObjects.GCHandleToObject(handleId);
             // Defaults are set first so that the struct is complete even if the cast below fails.
             // Every field except condition and stacktrace keeps its default.
-            eh.condition = "<Exception occured while getting exception description.";
-            eh.strippedStacktrace = "TODO";
-            eh.stacktrace = "TODO";
-            eh.errorNum = 0;
-            eh.file = "TODO";
-            eh.line = 0;
+            description.condition = "<Exception occured while getting exception description.";
+            description.strippedStacktrace = "TODO";
+            description.stacktrace = "TODO";
+            description.errorNum = 0;
+            description.file = "TODO";
+            description.line = 0;
             try
             {
                 // A handle whose object is not an Exception throws InvalidCastException here,
                 // which is caught and reported.
-                Exception ex = (Exception)obj;
-                eh.condition = ex.GetType().Name + ": " + ex.Message;
-                eh.stacktrace = ex.StackTrace != null ? ex.StackTrace : "";
+                Exception exception = (Exception)handledObject;
+                description.condition = exception.GetType().Name + ": " + exception.Message;
+                description.stacktrace = exception.StackTrace != null ? exception.StackTrace : "";
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ExceptionHandling.HandleException(ex2, "GetExceptionDescription(" + handleId + ")");
+                ExceptionHandling.HandleException(ex, "GetExceptionDescription(" + handleId + ")");
             }
-            return eh;
+            return description;
         }
 
         internal static void HandleException(Exception ex)

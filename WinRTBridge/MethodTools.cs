@@ -2,8 +2,8 @@
  * Gives native code access to managed callbacks by filling a caller-supplied table with function
  * pointers. InitializeFunctionTable looks up static methods on UnityEngine.Internal.$MethodUtility
  * by name and exact parameter list, and binds each one to a private delegate type declared at the
- * end of the class. It also adds delegates over this project's own TypeInformation,
- * TypeInformationGatherer, ObjectInstantiation, ArrayTools and Utils methods, then writes one
+ * end of the class. It also adds delegates over this project's own BridgeTypeInformation,
+ * TypeInformationGatherer, ObjectInstantiator, ArrayTools and UtilsBridge methods, then writes one
  * pointer per delegate in a fixed order. InitializeFuncPtrs separately passes a native address to
  * UnityEngine.Internal.$FuncPtrs.Initialize. The delegates live in instance fields, so the
  * pointers stay usable only as long as this instance is kept alive.
@@ -43,7 +43,7 @@ namespace WinRTBridge
         GetSystemTypeHandleDelegate getSystemTypeHandleDelegate;
         /// <summary>
         /// Shares its delegate type with the next field, because both map an Int64 instance to an
-        /// Int32 type id; they are bound to different TypeInformation methods.
+        /// Int32 type id; they are bound to different BridgeTypeInformation methods.
         /// </summary>
         GetTypeIdFromObjectDelegate getObjectTypeIdDelegate;
         GetTypeIdFromObjectDelegate getTypeIdFromSystemTypeDelegate;
@@ -60,11 +60,11 @@ namespace WinRTBridge
         {
             // Passing true makes GetType throw when the type is absent from the UnityEngine
             // assembly, instead of returning null.
-            Type methodUtilityType = AssemblyProvider.UnityEngineAssembly.GetType ("UnityEngine.Internal.$FuncPtrs", true);
+            Type funcPtrsType = AssemblyProvider.UnityEngineAssembly.GetType ("UnityEngine.Internal.$FuncPtrs", true);
             // Matches only a public static method declared on that type itself that takes exactly
             // one IntPtr. If none matches, methodInfo is null and the Invoke below throws
             // NullReferenceException.
-            var methodInfo = methodUtilityType.GetMethod ("Initialize",
+            var methodInfo = funcPtrsType.GetMethod ("Initialize",
                                                           BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly,
                                                           null,
                                                           new Type[] { typeof (IntPtr) },
@@ -307,7 +307,7 @@ namespace WinRTBridge
         delegate void GatherTypeInformationDelegate(Int32 typeId, IntPtr typeInformation);
         /// <summary>
         /// The returned Int64 is the GCHandledObjects.ObjectToGCHandle value for the new object, as
-        /// ObjectInstantiation.CreateObjectFromTypeId produces it.
+        /// ObjectInstantiator.CreateObjectFromTypeId produces it.
         /// </summary>
         delegate Int64 CreateObjectFromTypeIdDelegate(Int32 typeId);
         /// <summary>
@@ -316,8 +316,8 @@ namespace WinRTBridge
         /// </summary>
         delegate void FillIListWithObjectsDelegate(Int64 listObject, Int64* scriptingObjects, Int32 objectCount);
         /// <summary>
-        /// Lets native code reach Utils.IsDebuggerAttached through slot 24, the last slot in the
-        /// table.
+        /// Lets native code reach UtilsBridge.IsDebuggerAttached through slot 24, the last slot in
+        /// the table.
         /// </summary>
         delegate bool IsDebuggerAttachedDelegate ();
     }

@@ -43,8 +43,8 @@ namespace WinRTBridge
             var type = BridgeTypeInformation.GetTypeFromTypeId(typeId);
 			// Activator.CreateInstance needs a parameterless constructor and throws if the type
 			// has none.
-			var document = Activator.CreateInstance (type);
-			return GCHandledObjects.ObjectToGCHandle(document);
+			var instance = Activator.CreateInstance (type);
+			return GCHandledObjects.ObjectToGCHandle(instance);
 		}
 
 		/// <summary>

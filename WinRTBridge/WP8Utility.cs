@@ -57,21 +57,21 @@ using System.Windows.Threading;
 
         public int GetOperatingSystemNumeric()
         {
-            Version v = Environment.OSVersion.Version;
+            Version version = Environment.OSVersion.Version;
             // Major 8 with Minor 10 gives 810; Minor 0 gives 800.
-            return v.Major * 100 + v.Minor;
+            return version.Major * 100 + version.Minor;
         }
 
         public string GetOperatingSystem()
         {
-            Version v = Environment.OSVersion.Version;
+            Version version = Environment.OSVersion.Version;
             StringBuilder sb = new StringBuilder();
             // Minor appears only when it is nonzero. Major 8 with Minor 0 gives "Windows Phone 8
             // (" followed by the full version string and ")".
-            sb.AppendFormat("Windows Phone {0}", v.Major);
-            if (v.Minor != 0)
-                sb.AppendFormat(".{0}", v.Minor);
-            sb.AppendFormat(" ({0})", v);
+            sb.AppendFormat("Windows Phone {0}", version.Major);
+            if (version.Minor != 0)
+                sb.AppendFormat(".{0}", version.Minor);
+            sb.AppendFormat(" ({0})", version);
             return sb.ToString();
         }
 

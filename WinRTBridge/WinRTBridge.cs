@@ -42,7 +42,7 @@ using System.Windows.Threading;
         private static UtilsBridge _utils = new UtilsBridge();
         private static WP8Utility _wp8Utility = new WP8Utility();
         private static IDebugOutput _debugOutput = new DebugOutput();
-        private static GCHandledObjects _GCHandledObjects = new GCHandledObjects();
+        private static GCHandledObjects _gcHandledObjects = new GCHandledObjects();
         private static ArrayTools _arrayTools = new ArrayTools();
 
         /// <summary>
@@ -100,7 +100,7 @@ using System.Windows.Threading;
 
         public IDebugOutput DebugOutput { get { return _debugOutput; } }
 
-        public IGCHandledObjects GCHandledObjects { get { return _GCHandledObjects; } }
+        public IGCHandledObjects GCHandledObjects { get { return _gcHandledObjects; } }
 
         public IArrayTools ArrayTools { get { return _arrayTools; } }
 
@@ -136,7 +136,7 @@ using System.Windows.Threading;
         /// Each long is a native function address. It is turned into an IntPtr and then into a
         /// delegate of the matching SerializationWeaverReader type. The last four addresses
         /// (GUIStyle, RectOffset, AnimationCurve, Gradient) all become ReadStruct delegates taking
-        /// one int, so argument order alone decides which callback handles which struct. A zero
+        /// one long, so argument order alone decides which callback handles which struct. A zero
         /// address makes GetDelegateForFunctionPointer throw before anything is registered.
         /// </summary>
         public void SetupSerializationReader(long serializationReader_Align, long serializationReader_Read, long serializationReader_ReadPPtr, long serializationReader_ReadGUIStyle, long serializationReader_ReadRectOffset, long serializationReader_ReadAnimationCurve, long serializationReader_ReadGradient)
