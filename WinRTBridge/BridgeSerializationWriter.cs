@@ -115,15 +115,15 @@ namespace WinRTBridge
 
                 // The element type comes from the declared List<T>, not from each item, so every
                 // item is dispatched as T.
-                var genericType = type.GenericTypeArguments[0];
+                var elementType = type.GenericTypeArguments[0];
 
                 for (int i = 0; i != list.Count; i++)
                 {
                     // Alignment depends on the element's index and the total count, so it is set
                     // before WriteValue runs for that index.
-                    Serialization.SetGlobalAlignForArray(i, list.Count, genericType);
+                    Serialization.SetGlobalAlignForArray(i, list.Count, elementType);
 
-                    WriteValue(genericType, list[i]);
+                    WriteValue(elementType, list[i]);
                 }
             }
         }
