@@ -59,7 +59,7 @@ namespace Unity.IL2CPP.Building
 
         string CommandLineArguments()
         {
-            return new[] { "-c", SourceFile.InQuotes() }.Concat(Arguments).SeperateWithSpaces();
+            return new[] { "-c", SourceFile.InQuotes() }.Concat(Arguments).SeparateWithSpaces();
         }
     }
 

@@ -31,7 +31,7 @@ namespace Unity.IL2CPP.Building
             var args = new List<string> { "-o", _outFile.InQuotes() };
             args.AddRange(objectFiles.InQuotes());
             args.AddRange(StaticLibraries());
-            return new Shell.ExecuteArgs { Executable = EmscriptenTool("em++").ToString(), Arguments = args.SeperateWithSpaces() };
+            return new Shell.ExecuteArgs { Executable = EmscriptenTool("em++").ToString(), Arguments = args.SeparateWithSpaces() };
         }
 
         protected override string ObjectExtension()
@@ -64,7 +64,7 @@ namespace Unity.IL2CPP.Building
             return shellResult.StdErr;
         }
 
-        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDirOf)
+        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDir)
         {
             yield break;
         }

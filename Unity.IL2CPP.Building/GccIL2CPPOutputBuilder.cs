@@ -34,7 +34,7 @@ namespace Unity.IL2CPP.Building
             // Libraries follow the objects, so the objects' undefined symbols resolve against them.
             args.AddRange(StaticLibraries());
             args.Add("-lpthread");
-            return new Shell.ExecuteArgs { Executable = "g++", Arguments = args.SeperateWithSpaces() };
+            return new Shell.ExecuteArgs { Executable = "g++", Arguments = args.SeparateWithSpaces() };
         }
 
         protected override string ObjectExtension()
@@ -71,7 +71,7 @@ namespace Unity.IL2CPP.Building
         /// None: gcc finds its own system headers, and naming /usr/include would break the
         /// include_next chain of the C++ library.
         /// </summary>
-        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDirOf)
+        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDir)
         {
             yield break;
         }

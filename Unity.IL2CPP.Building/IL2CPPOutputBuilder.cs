@@ -34,7 +34,7 @@ namespace Unity.IL2CPP.Building
         /// Arguments that send the compiler's output to the given object path; they are appended
         /// only after hashing, so they never affect the hash.
         /// </summary>
-        protected abstract IEnumerable<string> OutputArgumentFor(NiceIO.NPath sourceFile);
+        protected abstract IEnumerable<string> OutputArgumentFor(NiceIO.NPath objectFile);
 
         protected IArchitecture _architecture;
 
@@ -62,7 +62,7 @@ namespace Unity.IL2CPP.Building
 
         protected abstract string ObjectExtension();
 
-        protected abstract IEnumerable<NiceIO.NPath> SystemIncludePathsForBaseDir(NiceIO.NPath baseDirOf);
+        protected abstract IEnumerable<NiceIO.NPath> SystemIncludePathsForBaseDir(NiceIO.NPath baseDir);
 
         public abstract bool CanRunInCurrentEnvironment();
 
@@ -83,10 +83,10 @@ namespace Unity.IL2CPP.Building
             _architecture = architecture;
 
             _cacheDir = NiceIO.NPath.SystemTemp.Combine("il2cpp_cache").EnsureDirectoryExists();
-            _headerHasProvider = new HeaderHashProvider(this);
+            _headerHashProvider = new HeaderHashProvider(this);
         }
 
-        private readonly HeaderHashProvider _headerHasProvider;
+        private readonly HeaderHashProvider _headerHashProvider;
 
         /// <summary>
         /// When true, ProvideObjectFile compiles even if an object with the same hash is already
@@ -108,11 +108,11 @@ namespace Unity.IL2CPP.Building
             if (builderName == "none")
                 return null;
 
-            var type = string.Format("Unity.IL2CPP.Building.{0}IL2CPPOutputBuilder", builderName);
-            var actualType = typeof(IL2CPPOutputBuilder).Assembly.GetType(type, false, true);
+            var typeName = string.Format("Unity.IL2CPP.Building.{0}IL2CPPOutputBuilder", builderName);
+            var actualType = typeof(IL2CPPOutputBuilder).Assembly.GetType(typeName, false, true);
 
             if (actualType == null)
-                throw new ArgumentException("Cannot find buildertype: " + type);
+                throw new ArgumentException("Cannot find buildertype: " + typeName);
 
             var builder = Activator.CreateInstance(actualType) as IL2CPPOutputBuilder;
 
@@ -157,7 +157,7 @@ namespace Unity.IL2CPP.Building
                 {
                     // Must run before compiling, because every ProvideObjectFile call asks the
                     // provider for the hash of its source's base directory.
-                    _headerHasProvider.Initialize(_sourceDirs);
+                    _headerHashProvider.Initialize(_sourceDirs);
                 }
 
                 IEnumerable<NiceIO.NPath> objectFiles;
@@ -321,7 +321,7 @@ namespace Unity.IL2CPP.Building
             {
                 // The invocation hash is combined with the provider's hash for the source's base
                 // directory, so all sources under one base directory share that header component.
-                hash = invocation.Hash(_headerHasProvider.HashForAllHeaderFilesReachableByFilesIn(BaseDirOf(invocation.SourceFile)));
+                hash = invocation.Hash(_headerHashProvider.HashForAllHeaderFilesReachableByFilesIn(BaseDirOf(invocation.SourceFile)));
             }
 
             // The object path is the hash plus the subclass's object extension, directly inside
@@ -400,8 +400,8 @@ namespace Unity.IL2CPP.Building
             using (TinyProfiler.Section("link"))
             {
                 var executeArgs = MakeLinkerExecuteArgs(objectFiles);
-                var executable = Shell.Execute(executeArgs);
-                var linkerResult = ShellResultToLinkerResult(executable);
+                var shellResult = Shell.Execute(executeArgs);
+                var linkerResult = ShellResultToLinkerResult(shellResult);
 
                 if (!linkerResult.Success)
                     throw BuilderFailedExceptionForFailedLinkerExecution(linkerResult, executeArgs);
@@ -452,9 +452,9 @@ namespace Unity.IL2CPP.Building
         /// <summary>
         /// True for any file under the Boehm root, including extra/gc.c.
         /// </summary>
-        protected static bool IsBoehmFile(NiceIO.NPath s)
+        protected static bool IsBoehmFile(NiceIO.NPath sourceFile)
         {
-            return s.IsChildOf(BoehmDir);
+            return sourceFile.IsChildOf(BoehmDir);
         }
 
         /// <summary>
@@ -462,9 +462,9 @@ namespace Unity.IL2CPP.Building
         /// </summary>
         protected IEnumerable<NiceIO.NPath> IncludePathsFor(NiceIO.NPath sourceFile)
         {
-            var baseDirOf = BaseDirOf(sourceFile);
+            var baseDir = BaseDirOf(sourceFile);
 
-            return IncludePathsForBaseDir(baseDirOf).Concat(SystemIncludePathsForBaseDir(baseDirOf));
+            return IncludePathsForBaseDir(baseDir).Concat(SystemIncludePathsForBaseDir(baseDir));
         }
 
         protected IEnumerable<NiceIO.NPath> IncludesForIL2CppOutputProject()

@@ -45,7 +45,7 @@ namespace Unity.IL2CPP.Building
             args.AddRange(objectFiles.InQuotes());
             // Arguments are joined into one space-separated string, which is why every path is
             // quoted first.
-            return new Shell.ExecuteArgs {Executable = MacDevPath("usr/bin/ld").ToString(), Arguments = args.SeperateWithSpaces()};
+            return new Shell.ExecuteArgs {Executable = MacDevPath("usr/bin/ld").ToString(), Arguments = args.SeparateWithSpaces()};
         }
 
         protected override string ObjectExtension()
@@ -92,7 +92,7 @@ namespace Unity.IL2CPP.Building
             return shellResult.StdErr;
         }
         
-        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDirOf)
+        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDir)
         {
             yield return new NPath("/usr/include");
         }

@@ -55,7 +55,7 @@ namespace Unity.IL2CPP.Building
         /// <summary>
         /// Returns the same two paths for every base directory; the argument is not used.
         /// </summary>
-        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath basedir)
+        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDir)
         {
             yield return _visualStudioDirectory.Combine("VC/include");
             yield return new NPath(@"C:\Program Files (x86)\Microsoft SDKs\Windows\v7.0A\Include");

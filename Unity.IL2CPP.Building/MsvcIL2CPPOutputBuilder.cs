@@ -75,11 +75,11 @@ namespace Unity.IL2CPP.Building
 
             arguments.Add("@" + argumentResponseFile.InQuotes());
 
-            File.WriteAllText(argumentResponseFile, objectFiles.InQuotes().SeperateWithSpaces());
+            File.WriteAllText(argumentResponseFile, objectFiles.InQuotes().SeparateWithSpaces());
 
             return new Shell.ExecuteArgs()
             {
-                Arguments = arguments.SeperateWithSpaces(),
+                Arguments = arguments.SeparateWithSpaces(),
                 Executable = MSVCTool("link.exe").ToString(),
                 EnvVars = EnvVars()
             };
@@ -292,7 +292,7 @@ namespace Unity.IL2CPP.Building
             yield return "Ws2_32.lib";
         }
 
-        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath basedir)
+        protected override IEnumerable<NPath> SystemIncludePathsForBaseDir(NPath baseDir)
         {
             yield return _visualStudioDirectory.Combine("VC/include");
             var include = _windowsKitsDirectory.Combine("Include").Combine(_sdkVersion);

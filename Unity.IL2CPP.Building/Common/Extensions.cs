@@ -36,7 +36,7 @@ namespace Unity.IL2CPP.Common
             return paths.Select(p => p.InQuotes());
         }
 
-        public static string SeperateWithSpaces(this IEnumerable<string> values)
+        public static string SeparateWithSpaces(this IEnumerable<string> values)
         {
             return string.Join(" ", values);
         }
