@@ -28,9 +28,7 @@ namespace Unity.IL2CPP.Building
             // gives "14.0", so the folder is "Microsoft Visual Studio 14.0" under Program Files
             // (x86).
             var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-            var visualStudioDirectory = Path.Combine(programFilesX86, "Microsoft Visual Studio " + VisualStudioVersion.ToString(2));
-
-            _visualStudioDirectory = new NPath(visualStudioDirectory);
+            _visualStudioDirectory = new NPath(Path.Combine(programFilesX86, "Microsoft Visual Studio " + VisualStudioVersion.ToString(2)));
         }
 
         protected abstract Version VisualStudioVersion { get; }
@@ -180,7 +178,7 @@ namespace Unity.IL2CPP.Building
         private readonly string _sdkVersion;
         /// <summary>
         /// Becomes true only when the registry key exists and both InstallationFolder and
-        /// ProductVersion are non-empty; any gap leaves it false, so CanRunInCurrentEnvironment
+        /// ProductVersion are non-empty; anything missing leaves it false, so CanRunInCurrentEnvironment
         /// reports false.
         /// </summary>
         private bool _hasUWPSDKInstalled;

@@ -59,9 +59,8 @@ namespace Unity.IL2CPP.Building
 
                             if (myJobToTake >= data.Length)
                                 return; // Nothing more to do.
-                            var d = data[myJobToTake];
 
-                            var result = action(d);
+                            var result = action(data[myJobToTake]);
 
                             lock (results)
                             {

@@ -60,9 +60,9 @@ namespace Unity.IL2CPP.Building.ToolChains
 
 		public override IEnumerable<string> ToolChainStaticLibraries()
 		{
-			foreach (var staticLibraries in base.ToolChainStaticLibraries())
+			foreach (var staticLibrary in base.ToolChainStaticLibraries())
 			{
-				yield return staticLibraries;
+				yield return staticLibrary;
 			}
 		}
 
