@@ -190,11 +190,10 @@ namespace Tests {
             Assert.Same(objectsById[8], UnityEngine.Serialization.PPtrRemapper.Instance.GetNewInstanceToReplaceOldInstance(player));
             Assert.Null(UnityEngine.Serialization.PPtrRemapper.Instance.GetNewInstanceToReplaceOldInstance("not an engine object"));
         }
-    
 
         [Fact]
         public void MonoBehaviourFieldsRoundTripRemapAndAreListedWhenReadingFails() {
-            IMonoBehaviourSerialization serialization = WinRTBridge.WinRTBridge.GetInstance().MonoBehaviourSerialization;
+            IMonoBehaviourSerialization serialization = bridge.MonoBehaviourSerialization;
             serialization.SetNativeWriter(bridge.CreateSerializationWriter((ptr, size, align) => WriteBytes(ptr, size), instanceIds.Add, null, null, null));
             serialization.SetNativeReader(bridge.CreateSerializationReader((ptr, size, align) => ReadBytes(ptr, size), ReadObject, null, null, null));
             serialization.SetNativeRemapper(Replace);
@@ -234,5 +233,5 @@ namespace Tests {
             bridge.WP8Utility.SetupGeolocator(enable => calls.Add("enabled " + enable), (geolocator, position) => calls.Add("position " + (position != null)));
             Assert.Equal(new[] { "enabled True", "position True" }, calls);
         }
-}
+    }
 }
